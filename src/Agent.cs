@@ -116,7 +116,7 @@ static class Agent
 		case "GET" when path == "/api/place/info":
 			if (DocForm.Front is not DocForm info) return No("No drawing is open");
 			var pi = await Ask(info, "return window.PenDoc && PenDoc.placeInfo ? PenDoc.placeInfo() : null", new(), 20);
-			if (pi.GetValueOrDefault("ok") is bool pok && pok) pi["version"] = Program.Product.Version;
+			if (pi.GetValueOrDefault("ok") is JsonElement { ValueKind: JsonValueKind.True }) pi["version"] = Program.Product.Version;
 			return pi;
 		case "POST" when path == "/api/place":
 			if (j.ValueKind != JsonValueKind.Object) return No("The request is not a JSON object - send {\"files\": [\"C:\\\\full\\\\path\\\\picture.jpg\"]}");
@@ -154,7 +154,7 @@ static class Agent
 		var d = DocForm.Front;
 		if (d is null) return new() { ["ok"] = true, ["open"] = false, ["version"] = Program.Product.Version, ["note"] = "No document is open - kbtup_new_document opens one." };
 		var s = await Ask(d, "return window.PenDoc && PenDoc.api ? await PenDoc.api('kbtup_status', {}) : {ok: false, error: 'The drawing is still opening'}", new(), 20);
-		s["open"] = s.GetValueOrDefault("ok") is bool op && op;
+		s["open"] = s.GetValueOrDefault("ok") is JsonElement { ValueKind: JsonValueKind.True };
 		s["version"] = Program.Product.Version;
 		return s;
 	}
@@ -262,7 +262,7 @@ static class Agent
 		try {
 			req["files"] = files.Zip(toks, (i, t) => new Dictionary<string, object?>(i) { ["t"] = t }).ToList();
 			var r = await Ask(d, "return await PenDoc.place(req)", new() { ["req"] = req }, 900);
-			if (r.GetValueOrDefault("ok") is bool po && po && active) d.BeginInvoke(() => {
+			if (r.GetValueOrDefault("ok") is JsonElement { ValueKind: JsonValueKind.True } && active) d.BeginInvoke(() => {
 				d.WindowState = d.WindowState == FormWindowState.Minimized ? FormWindowState.Normal : d.WindowState;
 				d.Activate();   // SetForegroundWindow from this app's own process - always allowed
 			});

@@ -1,0 +1,83 @@
+using System.Reflection;
+using DraveNor;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DraveNor.Tests;
+
+// Starts the program's own Main on a thread of its own, with its data in a folder of the test's.
+static class App
+{
+    public static readonly string Data;
+
+    static App()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "alravio-tests-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
+        Data = WebWindow.Data;
+        Directory.CreateDirectory(Data);
+    }
+
+    // Mono's WinForms marshals async continuations to the first UI thread it saw, so every start of the
+    // program runs on this one thread, one after another.
+    static readonly System.Collections.Concurrent.BlockingCollection<ManualResetEventSlim> Starts = new();
+    static Thread? ui;
+
+    // The program started, by default on an empty data folder; returns a signal set when it has ended.
+    public static ManualResetEventSlim Start(bool fresh = true)
+    {
+        if (fresh) foreach (var f in Directory.GetFiles(Data)) File.Delete(f);
+        StartForm.Main = null;
+        if (ui == null) {
+            ui = new Thread(() => {
+                foreach (var ended in Starts.GetConsumingEnumerable()) {
+                    typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
+                    ended.Set();
+                }
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+        }
+        var end = new ManualResetEventSlim();
+        Starts.Add(end);
+        Until(() => StartForm.Main is { IsHandleCreated: true });
+        return end;
+    }
+
+    public static T On<T>(Control c, Func<T> f) => (T)c.Invoke(f);
+    public static void On(Control c, Action f) => c.Invoke(f);
+
+    public static void Until(Func<bool> done, int seconds = 60)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done()) {
+            if (DateTime.UtcNow > end) throw new TimeoutException("Still waiting");
+            Thread.Sleep(100);
+        }
+    }
+
+    // The value of a page expression, once the page is there to answer it.
+    public static JsonElement Js(WebWindow w, string expr, int seconds = 60)
+    {
+        JsonElement v = default;
+        Until(() => {
+            var raw = On(w, () => w.Eval(expr)).GetAwaiter().GetResult();
+            if (raw == null) return false;
+            var r = JsonDocument.Parse(raw).RootElement;
+            if (!r.TryGetProperty("result", out var res) || !res.TryGetProperty("value", out var val) || val.ValueKind == JsonValueKind.Null) return false;
+            v = val.Clone();
+            return true;
+        }, seconds);
+        return v;
+    }
+
+    public static DocForm[] Drawings(Control c) => On(c, () => Application.OpenForms.OfType<DocForm>().Where(f => f.Visible).ToArray());
+
+    // Ends a program still running after a test.
+    public static void Stop(ManualResetEventSlim ended)
+    {
+        if (ended.IsSet) return;
+        if (StartForm.Main is { IsDisposed: false } s) s.BeginInvoke(() => Application.Exit());
+        ended.Wait(20000);
+    }
+}
