@@ -66,6 +66,43 @@ static class Api
         return id;
     }
 
+    static byte[] Bytes(Dictionary<string, JsonElement> j) => Convert.FromBase64String(Str(j, "b64"));
+
+    static Dictionary<string, object?> Cancelled() => With(Fail("Cancelled."), "cancelled", true);
+
+    // A .kbtup is one JSON object {"text", "images"}.
+    static Dictionary<string, object?> Open(WebWindow w, string path)
+    {
+        if (path.Length == 0) {
+            using var d = new OpenFileDialog { Title = "Open a drawing", Filter = "Drawings (*.kbtup)|*.kbtup" };
+            if (d.ShowDialog(w) != DialogResult.OK) return Cancelled();
+            path = d.FileName;
+        }
+        using var k = JsonDocument.Parse(File.ReadAllBytes(path));
+        var id = Guid.NewGuid().ToString();
+        var name = Path.GetFileNameWithoutExtension(path);
+        Docs[id] = Ok(("id", id), ("kind", "penlab"), ("name", name), ("ext", "kbtup"),
+            ("text", k.RootElement.GetProperty("text").GetString()), ("images", k.RootElement.GetProperty("images").Clone()),
+            ("path", path.Replace('\\', '/')), ("folder", (Path.GetDirectoryName(path) ?? "").Replace('\\', '/')));
+        Store.Note(path);
+        new DocForm(id, name).Show();
+        return Ok(("id", id));
+    }
+
+    static Dictionary<string, object?> Save(WebWindow w, Dictionary<string, JsonElement> j)
+    {
+        var path = Str(j, "path");
+        if (path.Length == 0) {
+            using var d = new SaveFileDialog { Title = "Save the drawing", Filter = "Drawings (*.kbtup)|*.kbtup", FileName = Str(j, "name", "Untitled") + ".kbtup" };
+            if (d.ShowDialog(w) != DialogResult.OK) return Cancelled();
+            path = d.FileName;
+        }
+        File.WriteAllText(path, JsonSerializer.Serialize(new Dictionary<string, object?> {
+            ["text"] = Str(j, "text"), ["images"] = j.TryGetValue("images", out var im) ? im : new Dictionary<string, string>() }));
+        Store.Note(path);
+        return Ok(("path", path.Replace('\\', '/')), ("name", Path.GetFileNameWithoutExtension(path)));
+    }
+
     public static async Task Handle(WebWindow w, string json)
     {
         var t = "";
@@ -101,6 +138,27 @@ static class Api
             var p = Path.GetFullPath(Str(j, "path"));
             return Granted.ContainsKey(p) ? Ok(("b64", Convert.ToBase64String(File.ReadAllBytes(p)))) : Fail("That file was not handed to this page.");
         }
+        case "take": {
+            if (Agent.Take(Str(j, "token")) is not string p) return Fail("That picture is no longer on offer.");
+            var x = Path.GetExtension(p).ToLowerInvariant();
+            var keep = x is ".png" or ".jpg" or ".jpeg";
+            var b = File.ReadAllBytes(p);
+            return Ok(("b64", Convert.ToBase64String(keep ? b : AsPng(b))), ("mime", x is ".jpg" or ".jpeg" ? "image/jpeg" : "image/png"), ("name", Path.GetFileName(p)));
+        }
+        case "open": return Open(w, Str(j, "path"));
+        case "save": return Save(w, j);
+        case "recovery.begin": {
+            // The copy's tag would clash with the message's t.
+            var r = Recovery.Begin(j);
+            if (r.Remove("t", out var tag)) r["tag"] = tag;
+            return r;
+        }
+        case "recovery.pic": return Recovery.Pic(Str(j, "id"), Str(j, "tag"), Str(j, "pid"), Str(j, "type"), Bytes(j));
+        case "recovery.part": return Recovery.Part(Str(j, "id"), Str(j, "tag"), Bytes(j));
+        case "recovery.end": return Recovery.End(Str(j, "id"), Str(j, "tag"));
+        case "recovery.drop":
+            Recovery.Drop(Str(j, "id"), j.TryGetValue("gone", out var g) && g.ValueKind == JsonValueKind.True);
+            return Ok();
         case "licence": return Ok(("value", await Licence.Handle(JsonNode.Parse(j["licence"].GetRawText())!.AsObject())));
         default: return Fail("Unknown op: " + op);
         }

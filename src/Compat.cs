@@ -10,7 +10,7 @@ namespace DraveNor
         extension(Path)
         {
             public static bool IsPathFullyQualified(string p)
-                => Path.DirectorySeparatorChar == '/' ? p.StartsWith("/", StringComparison.Ordinal)
+                => Path.DirectorySeparatorChar == '/' ? p.Length > 0 && p[0] is '/' or '\\' // MONO_IOMAP=all reads \ as /
                     : p.Length > 2 && (p[1] == ':' && p[2] is '\\' or '/' || p.StartsWith(@"\\", StringComparison.Ordinal));
         }
 

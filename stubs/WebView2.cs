@@ -301,10 +301,12 @@ namespace Microsoft.Web.WebView2.Core
                 throw new InvalidOperationException($"WebView2 stand-in: chromium not found at {exe}. Install it (apt-get install chromium) or set ALRAVIO_CHROMIUM.");
             var d = Path.Combine(Path.GetTempPath(), "alravio-wv2-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(d);
-            var psi = new ProcessStartInfo(exe,
+            // Through sh, which ends chromium once this process is gone and its stdin pipe closes (even on SIGKILL).
+            var psi = new ProcessStartInfo("/bin/sh",
+                $"-c 'exec 3<&0; \"$@\" & c=$!; {{ cat <&3 >/dev/null; kill $c 2>/dev/null; }} & wait $c' sh \"{exe}\" " +
                 "--headless --no-sandbox --disable-gpu --disable-background-networking --disable-component-update --disable-sync " +
                 $"--no-first-run --allow-file-access-from-files --remote-debugging-port=0 \"--user-data-dir={d}\" about:blank")
-            { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+            { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, RedirectStandardInput = true };
             var tail = new Queue<string>(); // last stderr lines, for the error message if it dies
             Process p;
             lock (Gate)
@@ -351,7 +353,7 @@ namespace Microsoft.Web.WebView2.Core
             if (p != null)
             {
                 try { browser?.SendAsync("Browser.close", new { }).Wait(2000); } catch (Exception) { }
-                try { if (!p.WaitForExit(3000)) { p.Kill(); p.WaitForExit(2000); } } catch (Exception) { }
+                try { if (!p.WaitForExit(3000)) { p.StandardInput.Close(); p.WaitForExit(2000); } } catch (Exception) { }
                 p.Dispose();
             }
             browser?.Dispose();
