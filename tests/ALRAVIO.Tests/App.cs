@@ -26,7 +26,10 @@ static class App
     // The program started, by default on an empty data folder; returns a signal set when it has ended.
     public static ManualResetEventSlim Start(bool fresh = true)
     {
-        if (fresh) foreach (var f in Directory.GetFiles(Data)) File.Delete(f);
+        if (fresh) {
+            foreach (var f in Directory.GetFiles(Data)) File.Delete(f);
+            if (Directory.Exists(Path.Combine(Data, "Recovery"))) Directory.Delete(Path.Combine(Data, "Recovery"), true);
+        }
         StartForm.Main = null;
         if (ui == null) {
             ui = new Thread(() => {
@@ -42,6 +45,62 @@ static class App
         Starts.Add(end);
         Until(() => StartForm.Main is { IsHandleCreated: true });
         return end;
+    }
+
+    // A window whose answers are kept instead of sent to a page.
+    public sealed class Page : WebWindow
+    {
+        public readonly List<JsonElement> Got = new();
+        public Page() : base("start.html") { }
+        public override void Post(string json) { lock (Got) Got.Add(JsonDocument.Parse(json).RootElement.Clone()); }
+    }
+
+    // One page message through Api.Handle, and its answer.
+    public static JsonElement Ask(Page p, object message)
+    {
+        Api.Handle(p, JsonSerializer.Serialize(message)).GetAwaiter().GetResult();
+        lock (p.Got) return p.Got[p.Got.Count - 1];
+    }
+
+    // One HTTP request as another program sends it, written out by hand; the answer's body.
+    public static string Http(int port, string head, string body = "")
+    {
+        using var c = new System.Net.Sockets.TcpClient("127.0.0.1", port);
+        var s = c.GetStream();
+        var b = System.Text.Encoding.UTF8.GetBytes(body);
+        var h = System.Text.Encoding.ASCII.GetBytes(head.Replace("\n", "\r\n") + $"\r\nContent-Length: {b.Length}\r\n\r\n");
+        s.Write(h, 0, h.Length);
+        s.Write(b, 0, b.Length);
+        var all = new StreamReader(s).ReadToEnd();
+        return all.Substring(all.IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4);
+    }
+
+    // A file dialog answered as a person would: found by its title, the path typed, Return.
+    public static void Answer(string title, string path)
+    {
+        Until(() => Xdo("search --name \"" + title + "\"").Length > 0);
+        Thread.Sleep(500);
+        Xdo("type --delay 20 \"" + path + "\"");
+        Xdo("key Return");
+    }
+
+    public static void Key(string key) => Xdo("key " + key);
+
+    static string Xdo(string args)
+    {
+        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var o = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return o.Trim();
+    }
+
+    // A small PNG of one colour.
+    public static string Png(string path, Color c, int w = 200, int h = 100)
+    {
+        using var b = new Bitmap(w, h);
+        using (var g = Graphics.FromImage(b)) g.Clear(c);
+        b.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+        return path;
     }
 
     public static T On<T>(Control c, Func<T> f) => (T)c.Invoke(f);
