@@ -82,6 +82,16 @@ static class Api
         w.Post(JsonSerializer.Serialize(With(r, "t", t)));
     }
 
+    // A picked movie or track, described and handed to the page to read back.
+    static async Task<Dictionary<string, object?>> Pick(WebWindow w, string[] exts, string prompt, Func<string, Task<Dictionary<string, object?>>> info)
+    {
+        var p = Movies.Pick(w, exts, prompt);
+        if (p == null) return Ok(("done", true), ("cancelled", true));
+        var r = await info(p);
+        if (r["ok"] is true) Grant(p);
+        return r;
+    }
+
     static async Task<Dictionary<string, object?>?> Route(WebWindow w, string op, Dictionary<string, JsonElement> j)
     {
         switch (op) {
@@ -101,6 +111,11 @@ static class Api
             var p = Path.GetFullPath(Str(j, "path"));
             return Granted.ContainsKey(p) ? Ok(("b64", Convert.ToBase64String(File.ReadAllBytes(p)))) : Fail("That file was not handed to this page.");
         }
+        case "video.save":
+            VideoSave.Save(w, Str(j, "name"), j["pages"].EnumerateArray().Select(p => Convert.FromBase64String(p.GetString()!)).ToList(), j["opts"], Str(j, "folder"), Str(j, "t"));
+            return null;
+        case "movie.pick": return await Pick(w, Movies.Exts, "Video: choose a movie to place", Movies.Info);
+        case "audio.pick": return await Pick(w, Movies.Audio, "Music: choose a track for the video", Movies.AudioInfo);
         case "licence": return Ok(("value", await Licence.Handle(JsonNode.Parse(j["licence"].GetRawText())!.AsObject())));
         default: return Fail("Unknown op: " + op);
         }

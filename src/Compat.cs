@@ -17,6 +17,8 @@ namespace DraveNor
         extension(double)
         {
             public static double Parse(ReadOnlySpan<char> s, IFormatProvider p) => double.Parse(s.ToString(), NumberStyles.Float | NumberStyles.AllowThousands, p);
+
+            public static bool IsFinite(double d) => !double.IsNaN(d) && !double.IsInfinity(d);
         }
 
         extension(Array)

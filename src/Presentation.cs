@@ -139,3 +139,6 @@ static double Pd(string k,JsonElement l)=>l.TryGetProperty(k,out var v)&&v.Value
 /// </summary>
 static List<(int,int)> Pe(string k,JsonElement js)=>js.TryGetProperty(k,out var v)&&v.ValueKind==JsonValueKind.Array?v.EnumerateArray().Where(x=>x.GetArrayLength()==2).Select(x=>(x[0].GetInt32(),x[1].GetInt32())).ToList():new();
 }
+
+/// <summary>One click's build: the area it covers, when it starts and how long it takes, and the same for its exit.</summary>
+internal sealed class VBuild{public R Rect;public double T0,D,X0,Xd;}

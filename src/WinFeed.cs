@@ -6,6 +6,9 @@ using SP=Windows.Storage;
 
 namespace DraveNor;
 
+/// <summary>A clip's frames by time, for a layer that plays one.</summary>
+internal interface IVideoFeed{double Dur{get;}Img? Frame(double t);void Stop();}
+
 internal sealed class WinFeed:IVideoFeed{
 public static IVideoFeed? Open(string path,int film){try{
  if(!IO.File.Exists(path))return null;

@@ -5,6 +5,14 @@ using DraveNor;
 
 namespace DraveNor.Tests;
 
+// A window whose answers are kept instead of sent to a page.
+sealed class Page : WebWindow
+{
+    public readonly List<JsonElement> Got = new();
+    public Page() : base("start.html") { }
+    public override void Post(string json) { lock (Got) Got.Add(JsonDocument.Parse(json).RootElement.Clone()); }
+}
+
 // Starts the program's own Main on a thread of its own, with its data in a folder of the test's.
 static class App
 {
