@@ -52,6 +52,16 @@ static class App
         return end;
     }
 
+    // A picture of one colour, drawn on as asked, as PNG bytes.
+    public static byte[] Png(int w, int h, System.Drawing.Color c, Action<System.Drawing.Graphics>? more = null)
+    {
+        using var b = new System.Drawing.Bitmap(w, h);
+        using (var g = System.Drawing.Graphics.FromImage(b)) { g.Clear(c); more?.Invoke(g); }
+        var m = new MemoryStream();
+        b.Save(m, System.Drawing.Imaging.ImageFormat.Png);
+        return m.ToArray();
+    }
+
     public static T On<T>(Control c, Func<T> f) => (T)c.Invoke(f);
     public static void On(Control c, Action f) => c.Invoke(f);
 

@@ -26,15 +26,6 @@ public class VideoTests
         return o;
     }
 
-    static byte[] Png(int w, int h, Color c, Action<Graphics>? more = null)
-    {
-        using var b = new Bitmap(w, h);
-        using (var g = Graphics.FromImage(b)) { g.Clear(c); more?.Invoke(g); }
-        var m = new MemoryStream();
-        b.Save(m, System.Drawing.Imaging.ImageFormat.Png);
-        return m.ToArray();
-    }
-
     static string B64(byte[] b) => Convert.ToBase64String(b);
 
     // One page message, sent on the running program's window thread (where Mono sends every await
@@ -89,10 +80,10 @@ public class VideoTests
             var opts = new
             {
                 w = 640, h = 360, fps = 30, durs = new[] { 1, 1.5, 1 }, transition = "slide", build = "fadeup", music = Tone,
-                scenes = colours.Select(c => new { layers = new[] { Layer(20, 20, 60, 60, Png(60, 60, Color.White)) } }).ToArray(),
+                scenes = colours.Select(c => new { layers = new[] { Layer(20, 20, 60, 60, App.Png(60, 60, Color.White)) } }).ToArray(),
             };
             var file = Path.Combine(Dir, "film.mp4");
-            var r = Ask(new { op = "video.save", t = "v1", name = "film", folder = Dir, pages = colours.Select(c => B64(Png(320, 180, c))).ToArray(), opts }, "Save the pages as a video", file);
+            var r = Ask(new { op = "video.save", t = "v1", name = "film", folder = Dir, pages = colours.Select(c => B64(App.Png(320, 180, c))).ToArray(), opts }, "Save the pages as a video", file);
             Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
             Assert.Equal(file, r.GetProperty("path").GetString());
             Assert.True(r.GetProperty("music").GetBoolean());
@@ -120,14 +111,14 @@ public class VideoTests
         try
         {
             // A round shape with the clip laid over its box; a second layer's clip is missing.
-            var round = Png(80, 80, Color.Transparent, g => g.FillEllipse(Brushes.White, 0, 0, 80, 80));
+            var round = App.Png(80, 80, Color.Transparent, g => g.FillEllipse(Brushes.White, 0, 0, 80, 80));
             var mv = new { path = Clip, m = new[] { 1.0, 0, 0, 1, 20, 20 }, w0 = 80, h0 = 80, loop = true };
             var gone = new { path = Path.Combine(Dir, "gone.mp4"), m = new[] { 1.0, 0, 0, 1, 0, 0 }, w0 = 10, h0 = 10 };
             var bad = Path.Combine(Dir, "bad.mp3");
             File.WriteAllText(bad, "not a song");
-            var opts = new { w = 160, h = 120, fps = 10, durs = new[] { 1 }, music = bad, scenes = new[] { new { layers = new[] { Layer(20, 20, 80, 80, round, mv), Layer(120, 0, 10, 10, Png(10, 10, Color.Black), gone) } } } };
+            var opts = new { w = 160, h = 120, fps = 10, durs = new[] { 1 }, music = bad, scenes = new[] { new { layers = new[] { Layer(20, 20, 80, 80, round, mv), Layer(120, 0, 10, 10, App.Png(10, 10, Color.Black), gone) } } } };
             var file = Path.Combine(Dir, "clip-film.mp4");
-            var r = Ask(new { op = "video.save", t = "v2", name = "clip", folder = Dir, pages = new[] { B64(Png(160, 120, Color.Blue)) }, opts }, "Save the pages as a video", file);
+            var r = Ask(new { op = "video.save", t = "v2", name = "clip", folder = Dir, pages = new[] { B64(App.Png(160, 120, Color.Blue)) }, opts }, "Save the pages as a video", file);
             Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
             Assert.Equal("bad.mp3", r.GetProperty("musicLost").GetString());
             Assert.False(r.GetProperty("music").GetBoolean());
@@ -137,7 +128,7 @@ public class VideoTests
 
             // Stopped at the first progress: cancelled, and no file left.
             var stopped = Path.Combine(Dir, "stopped.mp4");
-            var s = Ask(new { op = "video.save", t = "v3", name = "stopped", folder = Dir, pages = new[] { B64(Png(160, 120, Color.Blue)) }, opts = new { w = 160, h = 120, fps = 30, durs = new[] { 20 } } }, "Save the pages as a video", stopped, stop: true);
+            var s = Ask(new { op = "video.save", t = "v3", name = "stopped", folder = Dir, pages = new[] { B64(App.Png(160, 120, Color.Blue)) }, opts = new { w = 160, h = 120, fps = 30, durs = new[] { 20 } } }, "Save the pages as a video", stopped, stop: true);
             Assert.True(s.GetProperty("cancelled").GetBoolean());
             Assert.False(File.Exists(stopped));
         }
@@ -169,5 +160,19 @@ public class VideoTests
             Assert.Equal(5, a.GetProperty("dur").GetDouble(), 1);
         }
         finally { App.Stop(app); }
+    }
+
+    [Fact]
+    public void ClipFramesAreKeptForASixtiethOfASecond()
+    {
+        Assert.Null(WinFeed.Open(Path.Combine(Dir, "none.mp4"), 1920));
+        var f = WinFeed.Open(Clip, 1920)!;
+        Assert.Equal(1, f.Dur, 1);
+        var a = f.Frame(.1)!;
+        Assert.Same(a, f.Frame(.105));
+        var b = f.Frame(.5)!;
+        Assert.NotSame(a, b);
+        Assert.Equal((160, 120), (b.W, b.H));
+        Assert.True(b.P[2] > .9 && b.P[1] > .9 && b.P[0] < .1 && b.P[3] == 1);
     }
 }
