@@ -5,6 +5,14 @@ using DraveNor;
 
 namespace DraveNor.Tests;
 
+// A window whose answers are kept instead of sent to a page.
+sealed class Page : WebWindow
+{
+    public readonly List<JsonElement> Got = new();
+    public Page() : base("start.html") { }
+    public override void Post(string json) { lock (Got) Got.Add(JsonDocument.Parse(json).RootElement.Clone()); }
+}
+
 // Starts the program's own Main on a thread of its own, with its data in a folder of the test's.
 static class App
 {
@@ -47,14 +55,6 @@ static class App
         return end;
     }
 
-    // A window whose answers are kept instead of sent to a page.
-    public sealed class Page : WebWindow
-    {
-        public readonly List<JsonElement> Got = new();
-        public Page() : base("start.html") { }
-        public override void Post(string json) { lock (Got) Got.Add(JsonDocument.Parse(json).RootElement.Clone()); }
-    }
-
     // One page message through Api.Handle, and its answer.
     public static JsonElement Ask(Page p, object message)
     {
@@ -94,13 +94,21 @@ static class App
         return o.Trim();
     }
 
-    // A small PNG of one colour.
+    // A PNG file of one colour.
     public static string Png(string path, Color c, int w = 200, int h = 100)
     {
-        using var b = new Bitmap(w, h);
-        using (var g = Graphics.FromImage(b)) g.Clear(c);
-        b.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+        File.WriteAllBytes(path, Png(w, h, c));
         return path;
+    }
+
+    // A picture of one colour, drawn on as asked, as PNG bytes.
+    public static byte[] Png(int w, int h, System.Drawing.Color c, Action<System.Drawing.Graphics>? more = null)
+    {
+        using var b = new System.Drawing.Bitmap(w, h);
+        using (var g = System.Drawing.Graphics.FromImage(b)) { g.Clear(c); more?.Invoke(g); }
+        var m = new MemoryStream();
+        b.Save(m, System.Drawing.Imaging.ImageFormat.Png);
+        return m.ToArray();
     }
 
     public static T On<T>(Control c, Func<T> f) => (T)c.Invoke(f);

@@ -72,7 +72,7 @@ public class RecoveryTests
     [Fact]
     public void APartWithAStaleTagIsRefused()
     {
-        var p = new App.Page();
+        var p = new Page();
         var id = Guid.NewGuid().ToString();
         Api.Docs[id] = Api.Ok(("id", id));
         try {
