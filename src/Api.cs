@@ -82,6 +82,31 @@ static class Api
         w.Post(JsonSerializer.Serialize(With(r, "t", t)));
     }
 
+    static byte[] Bytes(Dictionary<string, JsonElement> j) => Convert.FromBase64String(Str(j, "b64"));
+
+    static Dictionary<string, object?> B64(byte[]? data, string none) => data == null ? Fail(none) : Ok(("b64", Convert.ToBase64String(data)));
+
+    // Each part: {spec, k, col, l, t, w, h, rot, fh, fv}, the box in points.
+    static Dictionary<string, object?> Gradient(JsonElement parts)
+    {
+        static double N(JsonElement p, string k) => p.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : 0;
+        static bool B(JsonElement p, string k) => p.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.True;
+        static string S(JsonElement p, string k) => p.TryGetProperty(k, out var v) ? v.GetString() ?? "" : "";
+        var (zip, log) = GradTemplate.Build(parts.EnumerateArray().Select(p => (S(p, "spec"), (int)N(p, "k"), S(p, "col"),
+            N(p, "l"), N(p, "t"), N(p, "w"), N(p, "h"), (N(p, "rot"), B(p, "fh"), B(p, "fv")))).ToList());
+        return Ok(("b64", zip == null ? null : Convert.ToBase64String(zip)), ("log", log));
+    }
+
+    // Apart from Route: TypeShaper needs WPF, and where that is missing only these ops fail to load.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static Dictionary<string, object?> Shaper(string op, JsonElement j) => op switch {
+        "shape" => TypeShaper.Shape(j),
+        "outline" => Ok(("d", TypeShaper.OutlineItem(j))),
+        "glyphs" => TypeShaper.GlyphSet(j),
+        "axes" => TypeShaper.AxesOf(j),
+        _ => TypeShaper.Alternates(j),
+    };
+
     static async Task<Dictionary<string, object?>?> Route(WebWindow w, string op, Dictionary<string, JsonElement> j)
     {
         switch (op) {
@@ -102,6 +127,35 @@ static class Api
             return Granted.ContainsKey(p) ? Ok(("b64", Convert.ToBase64String(File.ReadAllBytes(p)))) : Fail("That file was not handed to this page.");
         }
         case "licence": return Ok(("value", await Licence.Handle(JsonNode.Parse(j["licence"].GetRawText())!.AsObject())));
+        case "picture.edit": return PicLinks.Edit(j);
+        case "picture.applied": return PicLinks.Applied(j);
+        case "picture.updates": return PicLinks.Updates(Str(j, "doc"));
+        case "sheet.read": return DocFiles.SheetRead(Str(j, "path"));
+        case "doc.read": DocFiles.ReadDoc(w, Str(j, "t")); return null;
+        case "colour.pick": return Ok(("hex", ColorPicker.Pick(w)));
+        case "ppt.stage": return PlaceFile.Stage(Bytes(j));
+        case "ppt.done": PlaceFile.Done(); return Ok();
+        case "ppt.deck": return PlaceFile.NewDeck(Bytes(j), Str(j, "name"));
+        case "ppt.gradient": return Gradient(j["parts"]);
+        case "icons": return Library.Icons();
+        case "icon": return Library.IconFile(Str(j, "id"), Str(j, "kind")) is { } ic ? Ok(("b64", Convert.ToBase64String(ic.data)), ("mime", ic.mime)) : Fail("No such icon.");
+        case "logo.add": return Logos.Add(j);
+        case "logo.rename": return Logos.Rename(Str(j, "id"), Str(j, "name"));
+        case "logo.delete": return Logos.Delete(Str(j, "id"));
+        case "logos.restore": return Logos.Restore(Library.Entries(), Str(j, "kind"));
+        case "flags": return Library.Flags();
+        case "flag": return B64(Library.Flag(Str(j, "style"), Str(j, "name"), (int)Num(j, "thumb", 0)), "No such flag.");
+        case "flags.choose": return Library.ChooseFlags(w);
+        case "fonts": return Ok(("fonts", Fonts.List()));
+        case "fonts.info": return Ok(("fonts", Fonts.Info(j["ps"].EnumerateArray().Select(x => x.GetString() ?? ""))));
+        case "font.data": return B64(Fonts.Data(Str(j, "ps")), "That font is not on this PC.");
+        case "shape" or "outline" or "glyphs" or "axes" or "alternates": return Shaper(op, JsonSerializer.SerializeToElement(j));
+        case "pdf.read": return await Task.Run(() => Pdf.Read(Bytes(j), (int)Num(j, "png", 0), j.TryGetValue("need", out var nd) && nd.ValueKind == JsonValueKind.True));
+        case "pdf.page": return await Task.Run(() => Pdf.PagePicture(Str(j, "path"), (int)Num(j, "page", 1)));
+        case "pdf.peek": { var p = Str(j, "path"); return Ok(("peek", await Task.Run(() => Pdf.Peek(p, File.ReadAllBytes(p))))); }
+        case "pdf.thumb": return B64(await Task.Run(() => Pdf.Thumb(Str(j, "pick"), (int)Num(j, "n", 1), (int)Num(j, "px", 200))), "No picture of that page.");
+        case "pdf.points": return Pdf.PagePoints(Bytes(j), (int)Num(j, "n", 1)) is { } pt ? Ok(("w", pt.W), ("h", pt.H)) : Fail("not a PDF that can be read");
+        case "pdf.compose": { var e = JsonSerializer.SerializeToElement(j); return await Task.Run(() => PdfOut.Compose(e)); }
         default: return Fail("Unknown op: " + op);
         }
     }

@@ -78,7 +78,7 @@ internal static class PicLinks {
                 Process.Start(new ProcessStartInfo(editor, "\"" + path + "\"") { UseShellExecute = false });
                 return Api.Ok(("how", "retouch"), ("file", path.Replace('\\', '/')), ("msg", named + " is open in JALLELIN Retouch - save it over the same file and it comes back here."));
             }
-            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });   // fallback: the app Windows knows for .png/.jpg
+            Process.Start(Compat.ShellOpen(path));   // fallback: the app Windows knows for .png/.jpg
         } catch (Exception e) { return Api.Fail("Edit Image: " + e.Message, false); }
         return Api.Ok(("how", "app"), ("file", path.Replace('\\', '/')), ("msg", named + " is open in your picture app - save it (same file) and it comes back here."));
     }
@@ -128,8 +128,8 @@ internal static class PicLinks {
     public static Dictionary<string, object?> Applied(Dictionary<string, JsonElement> j) {
         // Paths went out to the page with forward slashes. Turning them back gives the exact
         // string used as the key in Links, and the lookup is case-sensitive.
-        var src = Api.Str(j, "src").Replace('/', '\\');
-        var forPath = Api.Str(j, "for").Replace('/', '\\');
+        var src = Api.Str(j, "src").Replace('/', Path.DirectorySeparatorChar);
+        var forPath = Api.Str(j, "for").Replace('/', Path.DirectorySeparatorChar);
         (string Doc, string Key, string Name) link;
         lock (Lock) if (!Links.TryGetValue(forPath, out link))
             return Api.Fail("Pen Lab does not know that picture any more (Edit Image it again).", false);

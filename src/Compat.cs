@@ -46,6 +46,10 @@ namespace DraveNor
             public bool UseDescriptionForTitle { get => false; set { } }
         }
 
+        // Mono's shell-execute does not hand a document to the desktop's default app: xdg-open does.
+        public static System.Diagnostics.ProcessStartInfo ShellOpen(string path) => Path.DirectorySeparatorChar == '\\'
+            ? new(path) { UseShellExecute = true } : new("xdg-open", "\"" + path + "\"") { UseShellExecute = false };
+
         public static IEnumerable<T> Select<T>(this MatchCollection m, Func<Match, T> f) => m.Cast<Match>().Select(f);
     }
 

@@ -77,7 +77,7 @@ internal static class PlaceFile
             File.WriteAllBytes(path, data);
             // A failed start leaves the saved deck in place and still reports success with opened
             // false.
-            bool opened = false; try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); opened = true; } catch (Exception) { }   // no .pptx association: opened stays false
+            bool opened = false; try { Process.Start(Compat.ShellOpen(path)); opened = true; } catch (Exception) { }   // no .pptx association: opened stays false
             return Api.Ok(("path", path.Replace('\\', '/')), ("name", Path.GetFileName(path)), ("opened", opened));
         }
         catch (Exception e) { return Api.Fail("Could not make the deck: " + e.Message); }

@@ -81,3 +81,26 @@ static class App
         ended.Wait(20000);
     }
 }
+
+// A window whose answers are kept instead of sent to a page.
+sealed class Page : WebWindow
+{
+    public readonly List<JsonElement> Got = new();
+    public Page() : base("start.html") { }
+    public override void Post(string json) { lock (Got) Got.Add(JsonDocument.Parse(json).RootElement.Clone()); }
+
+    // The answer to one message, once it has come (progress left out).
+    // With ui, it is asked on that window's thread, as a dialog op is.
+    public JsonElement Ask(object msg, Control? ui = null, int seconds = 60)
+    {
+        var t = Guid.NewGuid().ToString("N");
+        var d = JsonSerializer.SerializeToElement(msg).EnumerateObject().ToDictionary(p => p.Name, p => (object)p.Value);
+        d["t"] = t;
+        var json = JsonSerializer.Serialize(d);
+        if (ui == null) Task.Run(() => Api.Handle(this, json)); else ui.BeginInvoke(() => { _ = Api.Handle(this, json); });
+        JsonElement r = default;
+        App.Until(() => { lock (Got) return Got.Any(g => g.GetProperty("t").GetString() == t && !g.TryGetProperty("step", out _) && (r = g).ValueKind != 0); }, seconds);
+        return r;
+    }
+}
+
