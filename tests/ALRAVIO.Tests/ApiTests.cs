@@ -5,7 +5,7 @@ public class ApiTests
     [Fact]
     public async Task UnknownOpsAndBadJsonAreRefused()
     {
-        var p = new Page();
+        var p = Page.New();
         await Api.Handle(p, "{\"op\":\"nope\",\"t\":\"a1\"}");
         await Api.Handle(p, "{not json");
         Assert.Equal("a1", p.Got[0].GetProperty("t").GetString());

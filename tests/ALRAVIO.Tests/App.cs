@@ -14,32 +14,47 @@ static class App
     {
         var root = Path.Combine(Path.GetTempPath(), "alravio-tests-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
+        // What xdg-open hands a deck to when no app takes it: nothing, rather than a real browser.
+        Environment.SetEnvironmentVariable("BROWSER", "true");
         Data = WebWindow.Data;
         Directory.CreateDirectory(Data);
     }
 
     // Mono's WinForms marshals async continuations to the first UI thread it saw, so every start of the
-    // program runs on this one thread, one after another.
-    static readonly System.Collections.Concurrent.BlockingCollection<ManualResetEventSlim> Starts = new();
+    // program, and every window a test makes, runs on this one thread, one after another.
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new();
     static Thread? ui;
+
+    static void Queue(Action a)
+    {
+        lock (Work) if (ui == null) {
+            ui = new Thread(() => { foreach (var w in Work.GetConsumingEnumerable()) w(); }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+        }
+        Work.Add(a);
+    }
+
+    // The value of f made on that thread while the program is not running.
+    public static T Ui<T>(Func<T> f)
+    {
+        T r = default!;
+        using var done = new ManualResetEventSlim();
+        Queue(() => { r = f(); done.Set(); });
+        done.Wait();
+        return r;
+    }
 
     // The program started, by default on an empty data folder; returns a signal set when it has ended.
     public static ManualResetEventSlim Start(bool fresh = true)
     {
         if (fresh) foreach (var f in Directory.GetFiles(Data)) File.Delete(f);
         StartForm.Main = null;
-        if (ui == null) {
-            ui = new Thread(() => {
-                foreach (var ended in Starts.GetConsumingEnumerable()) {
-                    typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
-                    ended.Set();
-                }
-            }) { IsBackground = true };
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
-        }
         var end = new ManualResetEventSlim();
-        Starts.Add(end);
+        Queue(() => {
+            typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
+            end.Set();
+        });
         Until(() => StartForm.Main is { IsHandleCreated: true });
         return end;
     }
@@ -87,10 +102,10 @@ sealed class Page : WebWindow
 {
     public readonly List<JsonElement> Got = new();
     public Page() : base("start.html") { }
+    public static Page New() => App.Ui(() => new Page());
     public override void Post(string json) { lock (Got) Got.Add(JsonDocument.Parse(json).RootElement.Clone()); }
 
-    // The answer to one message, once it has come (progress left out).
-    // With ui, it is asked on that window's thread, as a dialog op is.
+    // The answer to one message once it has come (progress left out); with ui, asked on that window's thread as a dialog op is.
     public JsonElement Ask(object msg, Control? ui = null, int seconds = 60)
     {
         var t = Guid.NewGuid().ToString("N");

@@ -6,7 +6,7 @@ namespace DraveNor.Tests;
 // PDF in (pdfium) and out (PdfOut).
 public class PdfTests
 {
-    readonly Page p = new();
+    readonly Page p = Page.New();
     static readonly string Dir = Directory.CreateDirectory(Path.Combine(App.Data, "..", "pdfs")).FullName;
 
     static readonly Encoding L1 = Encoding.GetEncoding("ISO-8859-1");
@@ -81,7 +81,7 @@ public class PdfTests
         Assert.Equal((200.0, 100.0), (pt.GetProperty("w").GetDouble(), pt.GetProperty("h").GetDouble()));
     }
 
-    static JsonElement Compose(object opts) => new Page().Ask(new {
+    static JsonElement Compose(object opts) => Page.New().Ask(new {
         op = "pdf.compose", opts,
         pages = new object[] {
             new { w = 300, h = 200, items = new[] { new { pdf = Convert.ToBase64String(MakePdf(Drawing)) } }, links = new[] { new { r = new[] { 10, 10, 50, 20 }, url = "https://example.org/" } } },
