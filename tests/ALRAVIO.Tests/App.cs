@@ -5,14 +5,6 @@ using DraveNor;
 
 namespace DraveNor.Tests;
 
-// A window whose answers are kept instead of sent to a page.
-sealed class Page : WebWindow
-{
-    public readonly List<JsonElement> Got = new();
-    public Page() : base("start.html") { }
-    public override void Post(string json) { lock (Got) Got.Add(JsonDocument.Parse(json).RootElement.Clone()); }
-}
-
 // Starts the program's own Main on a thread of its own, with its data in a folder of the test's.
 static class App
 {
@@ -22,44 +14,51 @@ static class App
     {
         var root = Path.Combine(Path.GetTempPath(), "alravio-tests-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
+        // What xdg-open hands a deck to when no app takes it: nothing, rather than a real browser.
+        Environment.SetEnvironmentVariable("BROWSER", "true");
         Data = WebWindow.Data;
         Directory.CreateDirectory(Data);
+        // Mono's file dialogs open on the Desktop, and stop at an error where it is missing.
+        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
     }
 
     // Mono's WinForms marshals async continuations to the first UI thread it saw, so every start of the
-    // program runs on this one thread, one after another.
-    static readonly System.Collections.Concurrent.BlockingCollection<ManualResetEventSlim> Starts = new();
+    // program, and every window a test makes, runs on this one thread, one after another.
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new();
     static Thread? ui;
+
+    static void Queue(Action a)
+    {
+        lock (Work) if (ui == null) {
+            ui = new Thread(() => { foreach (var w in Work.GetConsumingEnumerable()) w(); }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+        }
+        Work.Add(a);
+    }
+
+    // The value of f made on that thread while the program is not running.
+    public static T Ui<T>(Func<T> f)
+    {
+        T r = default!;
+        using var done = new ManualResetEventSlim();
+        Queue(() => { r = f(); done.Set(); });
+        done.Wait();
+        return r;
+    }
 
     // The program started, by default on an empty data folder; returns a signal set when it has ended.
     public static ManualResetEventSlim Start(bool fresh = true)
     {
-        if (fresh) {
-            foreach (var f in Directory.GetFiles(Data)) File.Delete(f);
-            if (Directory.Exists(Path.Combine(Data, "Recovery"))) Directory.Delete(Path.Combine(Data, "Recovery"), true);
-        }
+        if (fresh) Clear();
         StartForm.Main = null;
-        if (ui == null) {
-            ui = new Thread(() => {
-                foreach (var ended in Starts.GetConsumingEnumerable()) {
-                    typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
-                    ended.Set();
-                }
-            }) { IsBackground = true };
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
-        }
         var end = new ManualResetEventSlim();
-        Starts.Add(end);
+        Queue(() => {
+            typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
+            end.Set();
+        });
         Until(() => StartForm.Main is { IsHandleCreated: true });
         return end;
-    }
-
-    // One page message through Api.Handle, and its answer.
-    public static JsonElement Ask(Page p, object message)
-    {
-        Api.Handle(p, JsonSerializer.Serialize(message)).GetAwaiter().GetResult();
-        lock (p.Got) return p.Got[p.Got.Count - 1];
     }
 
     // One HTTP request as another program sends it, written out by hand; the answer's body.
@@ -75,24 +74,24 @@ static class App
         return all.Substring(all.IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4);
     }
 
-    // A file dialog answered as a person would: found by its title, the path typed, Return.
-    public static void Answer(string title, string path)
+    public static string Sh(string exe, string args)
     {
-        Until(() => Xdo("search --name \"" + title + "\"").Length > 0);
-        Thread.Sleep(500);
-        Xdo("type --delay 20 \"" + path + "\"");
-        Xdo("key Return");
-    }
-
-    public static void Key(string key) => Xdo("key " + key);
-
-    static string Xdo(string args)
-    {
-        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true })!;
         var o = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
-        return o.Trim();
+        Assert.Equal(0, p.ExitCode);
+        return o;
     }
+
+    // A dialog answered as a person would: found by its title, the path typed, Return.
+    public static void Answer(string title, string typed)
+    {
+        Sh("xdotool", $"search --sync --onlyvisible --name \"^{title}$\" windowfocus --sync %1");
+        Sh("xdotool", $"type --delay 5 \"{typed}\"");
+        Key("Return");
+    }
+
+    public static void Key(string key) => Sh("xdotool", "key " + key);
 
     // A PNG file of one colour.
     public static string Png(string path, Color c, int w = 200, int h = 100)
@@ -109,6 +108,13 @@ static class App
         var m = new MemoryStream();
         b.Save(m, System.Drawing.Imaging.ImageFormat.Png);
         return m.ToArray();
+    }
+
+    // The data folder emptied, as on a first start.
+    public static void Clear()
+    {
+        foreach (var f in Directory.GetFiles(Data)) File.Delete(f);
+        if (Directory.Exists(Path.Combine(Data, "Recovery"))) Directory.Delete(Path.Combine(Data, "Recovery"), true);
     }
 
     public static T On<T>(Control c, Func<T> f) => (T)c.Invoke(f);
@@ -143,8 +149,33 @@ static class App
     // Ends a program still running after a test.
     public static void Stop(ManualResetEventSlim ended)
     {
-        if (ended.IsSet) return;
-        if (StartForm.Main is { IsDisposed: false } s) s.BeginInvoke(() => Application.Exit());
-        ended.Wait(20000);
+        for (int i = 0; i < 10 && !ended.IsSet; i++) {
+            if (StartForm.Main is { IsDisposed: false, IsHandleCreated: true } s) s.BeginInvoke(() => Application.Exit());
+            ended.Wait(3000);
+        }
+        if (!ended.IsSet) throw new TimeoutException("The program did not end");
     }
 }
+
+// A window whose answers are kept instead of sent to a page.
+sealed class Page : WebWindow
+{
+    public readonly List<JsonElement> Got = new();
+    public Page() : base("start.html") { }
+    public static Page New() => App.Ui(() => new Page());
+    public override void Post(string json) { lock (Got) Got.Add(JsonDocument.Parse(json).RootElement.Clone()); }
+
+    // The answer to one message once it has come (progress left out); with ui, asked on that window's thread as a dialog op is.
+    public JsonElement Ask(object msg, Control? ui = null, int seconds = 60)
+    {
+        var t = Guid.NewGuid().ToString("N");
+        var d = JsonSerializer.SerializeToElement(msg).EnumerateObject().ToDictionary(p => p.Name, p => (object)p.Value);
+        d["t"] = t;
+        var json = JsonSerializer.Serialize(d);
+        if (ui == null) Task.Run(() => Api.Handle(this, json)); else ui.BeginInvoke(() => { _ = Api.Handle(this, json); });
+        JsonElement r = default;
+        App.Until(() => { lock (Got) return Got.Any(g => g.GetProperty("t").GetString() == t && !g.TryGetProperty("step", out _) && (r = g).ValueKind != 0); }, seconds);
+        return r;
+    }
+}
+

@@ -54,11 +54,10 @@ public class RecoveryTests
     public void ADamagedCopyIsSetAsideAndReported()
     {
         var id = Guid.NewGuid().ToString();
-        var t = App.Start();
-        App.Stop(t);
+        App.Clear();
         Directory.CreateDirectory(Path.Combine(Dir, id));
         File.WriteAllText(Path.Combine(Dir, id, "drawing.json"), "{\"info\":{}\n,\"doc\":not a drawing");
-        t = App.Start(fresh: false);
+        var t = App.Start(fresh: false);
         try {
             var s = StartForm.Main!;
             App.Until(() => App.On(s, () => Application.OpenForms.OfType<Form>().Any(f => f is not WebWindow && f.Text == "ALRAVIO")));
@@ -72,16 +71,16 @@ public class RecoveryTests
     [Fact]
     public void APartWithAStaleTagIsRefused()
     {
-        var p = new Page();
+        var p = Page.New();
         var id = Guid.NewGuid().ToString();
         Api.Docs[id] = Api.Ok(("id", id));
         try {
-            var first = App.Ask(p, new { op = "recovery.begin", t = "1", id, info = new { name = "x" } }).GetProperty("tag").GetString();
-            var second = App.Ask(p, new { op = "recovery.begin", t = "2", id, info = new { name = "x" } }).GetProperty("tag").GetString();
+            var first = p.Ask(new { op = "recovery.begin", id, info = new { name = "x" } }).GetProperty("tag").GetString();
+            var second = p.Ask(new { op = "recovery.begin", id, info = new { name = "x" } }).GetProperty("tag").GetString();
             var b64 = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("{\"pages\":[]}"));
-            Assert.Equal("That recovery copy has stopped.", App.Ask(p, new { op = "recovery.part", t = "3", id, tag = first, b64 }).GetProperty("error").GetString());
-            Assert.True(App.Ask(p, new { op = "recovery.part", t = "4", id, tag = second, b64 }).GetProperty("ok").GetBoolean());
-            Assert.Equal(12, App.Ask(p, new { op = "recovery.end", t = "5", id, tag = second }).GetProperty("bytes").GetInt32());
+            Assert.Equal("That recovery copy has stopped.", p.Ask(new { op = "recovery.part", id, tag = first, b64 }).GetProperty("error").GetString());
+            Assert.True(p.Ask(new { op = "recovery.part", id, tag = second, b64 }).GetProperty("ok").GetBoolean());
+            Assert.Equal(12, p.Ask(new { op = "recovery.end", id, tag = second }).GetProperty("bytes").GetInt32());
         } finally { Api.Docs.TryRemove(id, out _); Recovery.Drop(id, true); }
     }
 }

@@ -12,18 +12,9 @@ public class VideoTests
     static VideoTests()
     {
         Directory.CreateDirectory(Dir);
-        Sh("ffmpeg", $"-v error -f lavfi -i color=c=yellow:s=160x120:d=1 -c:v libx264 -pix_fmt yuv420p {Clip}");
-        Sh("ffmpeg", $"-v error -i {Clip} -c copy -metadata:s:v:0 rotate=90 {Turned}");
-        Sh("ffmpeg", $"-v error -f lavfi -i sine=frequency=440:duration=5 -c:a aac {Tone}");
-    }
-
-    static string Sh(string exe, string args)
-    {
-        using var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true })!;
-        var o = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        Assert.Equal(0, p.ExitCode);
-        return o;
+        App.Sh("ffmpeg", $"-v error -f lavfi -i color=c=yellow:s=160x120:d=1 -c:v libx264 -pix_fmt yuv420p {Clip}");
+        App.Sh("ffmpeg", $"-v error -i {Clip} -c copy -metadata:s:v:0 rotate=90 {Turned}");
+        App.Sh("ffmpeg", $"-v error -f lavfi -i sine=frequency=440:duration=5 -c:a aac {Tone}");
     }
 
     static string B64(byte[] b) => Convert.ToBase64String(b);
@@ -38,12 +29,7 @@ public class VideoTests
         var ui = StartForm.Main!;
         var page = App.On(ui, () => new Page());
         ui.BeginInvoke(() => Api.Handle(page, json));
-        if (title != null)
-        {
-            Sh("xdotool", $"search --sync --onlyvisible --name \"^{title}$\" windowfocus --sync %1");
-            Sh("xdotool", $"type --delay 5 \"{typed}\"");
-            Sh("xdotool", "key Return");
-        }
+        if (title != null) App.Answer(title, typed!);
         JsonElement end = default;
         bool asked = false;
         App.Until(() =>
@@ -60,7 +46,7 @@ public class VideoTests
     static Color FrameAt(string mp4, double t, int x, int y)
     {
         var png = Path.Combine(Dir, Guid.NewGuid().ToString("N") + ".png");
-        Sh("ffmpeg", $"-v error -ss {t.ToString(System.Globalization.CultureInfo.InvariantCulture)} -i {mp4} -frames:v 1 {png}");
+        App.Sh("ffmpeg", $"-v error -ss {t.ToString(System.Globalization.CultureInfo.InvariantCulture)} -i {mp4} -frames:v 1 {png}");
         using var b = new Bitmap(png);
         return b.GetPixel(x, y);
     }
@@ -89,7 +75,7 @@ public class VideoTests
             Assert.True(r.GetProperty("music").GetBoolean());
             Assert.Empty(r.GetProperty("lost").EnumerateArray());
 
-            var probe = JsonDocument.Parse(Sh("ffprobe", $"-v error -print_format json -show_format -show_streams {file}")).RootElement;
+            var probe = JsonDocument.Parse(App.Sh("ffprobe", $"-v error -print_format json -show_format -show_streams {file}")).RootElement;
             var v = probe.GetProperty("streams").EnumerateArray().First(s => s.GetProperty("codec_type").GetString() == "video");
             Assert.Equal("h264", v.GetProperty("codec_name").GetString());
             Assert.Equal(640, v.GetProperty("width").GetInt32());
