@@ -51,7 +51,10 @@ static class App
     public static ManualResetEventSlim Start(bool fresh = true)
     {
         if (fresh) Clear();
+        // What a new process starts without.
         StartForm.Main = null;
+        DocForm.Front = null;
+        Api.Docs.Clear();
         var end = new ManualResetEventSlim();
         Queue(() => {
             typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
