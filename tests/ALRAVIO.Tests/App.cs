@@ -89,7 +89,7 @@ static class App
     // A dialog answered as a person would: found by its title, the path typed, Return.
     public static void Answer(string title, string typed)
     {
-        Sh("xdotool", $"search --sync --onlyvisible --name \"^{title}$\" windowfocus --sync %1");
+        Sh("timeout", $"30 xdotool search --sync --onlyvisible --name \"^{title}$\" windowfocus --sync %1");
         Sh("xdotool", $"type --delay 5 \"{typed}\"");
         Key("Return");
     }
