@@ -26,7 +26,8 @@ public class DrawingTests
             Assert.Equal(["kbtup_new_document", "kbtup_place_picture", "kbtup_status", "kbtup_go_to_page"],
                 tools.GetProperty("tools").EnumerateArray().Select(x => x.GetProperty("name").GetString()));
             Assert.Equal("1.75", tools.GetProperty("version").GetString());
-            Assert.False(Agent("GET", "/api/kbtup/status").GetProperty("open").GetBoolean());
+            var none = Agent("GET", "/api/kbtup/status");
+            Assert.False(none.GetProperty("open").GetBoolean(), none.ToString());
 
             var st = Call("kbtup_new_document", new { width = 800, height = 600, pages = 3 });
             Assert.True(st.GetProperty("open").GetBoolean());
@@ -84,7 +85,8 @@ public class DrawingTests
         var t = App.Start();
         try {
             var s = StartForm.Main!;
-            Call("kbtup_new_document", new { pages = 2 });
+            var made = Call("kbtup_new_document", new { pages = 2 });
+            Assert.True(made.TryGetProperty("open", out var open) && open.GetBoolean(), made.ToString());
             Call("kbtup_place_picture", new { path = red, x = 10, y = 10, width = 100, height = 50 });
             var d = DocForm.Front!;
             App.Js(d, "document.querySelector('#save').click(), true");
