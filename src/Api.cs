@@ -35,6 +35,11 @@ static class Api
     static double Num(Dictionary<string, JsonElement> j, string k, double d)
         => j.TryGetValue(k, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : d;
 
+    static List<string> Strs(Dictionary<string, JsonElement> j, string k)
+        => j.TryGetValue(k, out var v) && v.ValueKind == JsonValueKind.Array ? v.EnumerateArray().Select(x => x.GetString() ?? "").ToList() : new();
+
+    static byte[] Bytes(Dictionary<string, JsonElement> j) => Convert.FromBase64String(Str(j, "b64"));
+
     public static byte[] AsPng(byte[] data)
     {
         using var i = Image.FromStream(new MemoryStream(data));
@@ -84,6 +89,7 @@ static class Api
 
     static async Task<Dictionary<string, object?>?> Route(WebWindow w, string op, Dictionary<string, JsonElement> j)
     {
+        var t = Str(j, "t");
         switch (op) {
         case "doc": return Docs.TryGetValue(Str(j, "id"), out var d) ? new(d) : Fail("This drawing is not open.");
         case "ready":
@@ -96,12 +102,23 @@ static class Api
         case "setPrefs": Store.SetPrefs(j); return Ok(("prefs", Store.Prefs()));
         case "stop":
             Stopped[Str(j, "of")] = true;
+            Online.Cancel(Str(j, "of"));
             return Ok();
         case "file": {
             var p = Path.GetFullPath(Str(j, "path"));
             return Granted.ContainsKey(p) ? Ok(("b64", Convert.ToBase64String(File.ReadAllBytes(p)))) : Fail("That file was not handed to this page.");
         }
         case "licence": return Ok(("value", await Licence.Handle(JsonNode.Parse(j["licence"].GetRawText())!.AsObject())));
+        case "claude": Online.Claude(j["body"], t); return null;
+        case "claude.app": return Online.ClaudeApp(Str(j, "text"));
+        case "write": Online.Write(Strs(j, "texts"), Str(j, "mode"), t); return null;
+        case "draw": Online.Draw(Str(j, "prompt"), Str(j, "aspect"), t); return null;
+        case "caption": Online.Caption(Bytes(j), t); return null;
+        case "translate": Online.Translate2(Strs(j, "texts"), Str(j, "from"), Str(j, "to"), Str(j, "engine"), t); return null;
+        case "english": Online.English(Str(j, "text"), t); return null;
+        case "ocr": Online.Ocr(Bytes(j), t); return null;
+        case "deck.styles": Online.DeckStyles(t); return null;
+        case "deck.create": Online.DeckCreate(Str(j, "text"), Str(j, "style"), j.TryGetValue("solid", out var so) && so.ValueKind == JsonValueKind.True, t); return null;
         default: return Fail("Unknown op: " + op);
         }
     }

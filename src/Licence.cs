@@ -91,7 +91,7 @@ internal static class Licence
         try
         {
             // The origin is fixed here, so the page chooses only the path on the same host.
-            using var req = new HttpRequestMessage(HttpMethod.Post, "https://valnovik.app" + path);
+            using var req = new HttpRequestMessage(HttpMethod.Post, Program.Origin("https://valnovik.app") + path);
             req.Content = new StringContent(body?.ToJsonString() ?? "{}", Encoding.UTF8, "application/json");
             req.Headers.UserAgent.ParseAdd("ALRAVIO/" + Program.Product.Version + " (Windows; VALNOVIK)");
             using var res = await Http.SendAsync(req);

@@ -18,7 +18,7 @@ internal static class Online
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
     private static readonly ConcurrentDictionary<string, CancellationTokenSource> Running = new();
 
-    private const string GeminiBase = "https://generativelanguage.googleapis.com/v1beta";
+    private static string GeminiBase => Program.Origin("https://generativelanguage.googleapis.com") + "/v1beta";
     private const string NotThere = "Visualise with SlideSmith uses SlideSmith's engine, which is not running on this PC - install SlideSmith (it starts with Windows), then try again.";
 
     /// <summary>The Writing Tools' own instructions.</summary>
@@ -98,7 +98,7 @@ internal static class Online
         {
             try
             {
-                using var rq = new HttpRequestMessage(HttpMethod.Post, "https://api.anthropic.com/v1/messages");
+                using var rq = new HttpRequestMessage(HttpMethod.Post, Program.Origin("https://api.anthropic.com") + "/v1/messages");
                 rq.Content = new StringContent(JsonSerializer.Serialize(b), Encoding.UTF8, "application/json");
                 rq.Headers.TryAddWithoutValidation("x-api-key", key);
                 rq.Headers.TryAddWithoutValidation("anthropic-version", "2026-10-21");
@@ -291,7 +291,7 @@ internal static class Online
         if (!string.IsNullOrEmpty(from) && from != "auto") rq["source"] = from;
         // This endpoint takes the key in the query string, so it is escaped rather than sent as a
         // header.
-        var j = Post($"https://translation.googleapis.com/language/translate/v2?key={Uri.EscapeDataString(key)}", rq);
+        var j = Post(Program.Origin("https://translation.googleapis.com") + $"/language/translate/v2?key={Uri.EscapeDataString(key)}", rq);
         if (Err(j) is { } err) throw new InvalidOperationException("Google Translate: " + err);
         // Translations come back in input order, one per text.
         return j.GetProperty("data").GetProperty("translations").EnumerateArray()

@@ -4,6 +4,9 @@ static class Program
 {
     public static class Product { public const string Version = "1.75"; }
 
+    // ALRAVIO_SERVICES takes the place of every online service's https origin (a stand-in on this machine).
+    public static string Origin(string https) => Environment.GetEnvironmentVariable("ALRAVIO_SERVICES") ?? https;
+
     [STAThread]
     static void Main()
     {

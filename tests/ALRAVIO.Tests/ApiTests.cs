@@ -2,14 +2,6 @@ namespace DraveNor.Tests;
 
 public class ApiTests
 {
-    // A window whose answers are kept instead of sent to a page.
-    sealed class Page : WebWindow
-    {
-        public readonly List<JsonElement> Got = new();
-        public Page() : base("start.html") { }
-        public override void Post(string json) => Got.Add(JsonDocument.Parse(json).RootElement.Clone());
-    }
-
     [Fact]
     public async Task UnknownOpsAndBadJsonAreRefused()
     {

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Reflection;
+using System.Text.Json.Nodes;
 using DraveNor;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,6 +16,7 @@ static class App
     {
         var root = Path.Combine(Path.GetTempPath(), "alravio-tests-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
+        Environment.SetEnvironmentVariable("ALRAVIO_SERVICES", Services.Shared.Origin);
         Data = WebWindow.Data;
         Directory.CreateDirectory(Data);
     }
@@ -80,4 +83,57 @@ static class App
         if (StartForm.Main is { IsDisposed: false } s) s.BeginInvoke(() => Application.Exit());
         ended.Wait(20000);
     }
+}
+
+// A window whose answers are kept instead of sent to a page.
+sealed class Page : WebWindow
+{
+    public readonly List<JsonElement> Got = new();
+    public Page() : base("start.html") { }
+    public override void Post(string json) { lock (Got) Got.Add(JsonDocument.Parse(json).RootElement.Clone()); }
+
+    // Sends one message and waits for its answer (not its progress steps).
+    public JsonElement Ask(string op, object? args = null, int seconds = 60)
+    {
+        var m = JsonSerializer.SerializeToNode(args ?? new { })!.AsObject();
+        string t = Guid.NewGuid().ToString("N");
+        m["op"] = op;
+        m["t"] = t;
+        Api.Handle(this, m.ToJsonString()).GetAwaiter().GetResult();
+        JsonElement a = default;
+        App.Until(() => { lock (Got) return Got.Any(g => { a = g; return g.GetProperty("t").GetString() == t && !g.TryGetProperty("step", out _); }); }, seconds);
+        return a;
+    }
+
+    public JsonElement[] Steps { get { lock (Got) return Got.Where(g => g.TryGetProperty("step", out _)).ToArray(); } }
+}
+
+// The stand-in web services (stubs/services.py) on this machine; every request they got is kept.
+sealed class Services : IDisposable
+{
+    public static readonly Services Shared = new();
+    readonly Process p;
+    public readonly int Port;
+    public readonly List<JsonElement> Sent = new();
+
+    public Services(int port = 0)
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "stubs", "services.py"))) dir = Path.GetDirectoryName(dir)!;
+        p = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(dir, "stubs", "services.py")}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true })!;
+        var first = new TaskCompletionSource<string>();
+        p.OutputDataReceived += (_, e) => {
+            if (e.Data == null) return;
+            if (e.Data.StartsWith("listening ")) first.TrySetResult(e.Data);
+            else lock (Sent) Sent.Add(JsonDocument.Parse(e.Data).RootElement.Clone());
+        };
+        p.BeginOutputReadLine();
+        Port = int.Parse(first.Task.Result.Split(' ')[1]);
+    }
+
+    public string Origin => "http://127.0.0.1:" + Port;
+
+    public JsonElement Last(string path) { lock (Sent) return Sent.Last(s => s.GetProperty("path").GetString()!.StartsWith(path)); }
+
+    public void Dispose() { p.StandardInput.Close(); p.WaitForExit(); }
 }

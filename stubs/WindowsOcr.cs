@@ -1,0 +1,155 @@
+// Stand-in for the Windows Runtime's OCR and the streams and bitmap decoding Online.Ocr feeds it:
+// pictures are decoded with System.Drawing and read by Debian's tesseract (eng, ara) as TSV word boxes.
+using System.Diagnostics;
+using System.Drawing.Imaging;
+
+namespace Windows.Foundation
+{
+    public struct Rect
+    {
+        public double X, Y, Width, Height;
+    }
+}
+
+namespace Windows.Globalization
+{
+    public sealed class Language
+    {
+        public Language(string tag) => LanguageTag = tag;
+        public string LanguageTag { get; }
+    }
+}
+
+namespace Windows.Storage.Streams
+{
+    public sealed class InMemoryRandomAccessStream : MemoryStream
+    {
+        public void Seek(ulong position) => Position = (long)position;
+    }
+
+    public sealed class DataWriter : IDisposable
+    {
+        Stream? s;
+        public DataWriter(Stream stream) => s = stream;
+        public void WriteBytes(byte[] b) => s!.Write(b, 0, b.Length);
+        public Task<uint> StoreAsync() => Task.FromResult(0u);
+        public Task<bool> FlushAsync() { s!.Flush(); return Task.FromResult(true); }
+        public Stream? DetachStream() { var d = s; s = null; return d; }
+        // The real writer closes a stream it still holds.
+        public void Dispose() => s?.Dispose();
+    }
+}
+
+namespace Windows.Graphics.Imaging
+{
+    public enum BitmapPixelFormat { Bgra8 = 87 }
+    public enum BitmapAlphaMode { Premultiplied, Straight, Ignore }
+
+    public sealed class BitmapDecoder
+    {
+        readonly Bitmap b;
+        BitmapDecoder(Bitmap b) => this.b = b;
+        public static Task<BitmapDecoder> CreateAsync(Stream s) => Task.FromResult(new BitmapDecoder(new Bitmap(s)));
+        public Task<SoftwareBitmap> GetSoftwareBitmapAsync(BitmapPixelFormat f, BitmapAlphaMode a)
+            => Task.FromResult(new SoftwareBitmap(b.Clone(new Rectangle(0, 0, b.Width, b.Height), PixelFormat.Format32bppPArgb)));
+    }
+
+    public sealed class SoftwareBitmap : IDisposable
+    {
+        internal readonly Bitmap B;
+        internal SoftwareBitmap(Bitmap b) => B = b;
+        public int PixelWidth => B.Width;
+        public int PixelHeight => B.Height;
+        public void Dispose() => B.Dispose();
+    }
+}
+
+namespace Windows.Media.Ocr
+{
+    using Windows.Foundation;
+    using Windows.Globalization;
+    using Windows.Graphics.Imaging;
+
+    public sealed class OcrWord
+    {
+        public string Text { get; init; } = "";
+        public Rect BoundingRect { get; init; }
+    }
+
+    public sealed class OcrLine
+    {
+        public List<OcrWord> Words { get; } = new();
+        public string Text => string.Join(" ", Words.Select(w => w.Text));
+    }
+
+    public sealed class OcrResult
+    {
+        public List<OcrLine> Lines { get; } = new();
+    }
+
+    public sealed class OcrEngine
+    {
+        // Windows' language tags for the tesseract languages this reader hands on to.
+        static readonly Dictionary<string, string> Tags = new() { ["eng"] = "en-US", ["ara"] = "ar-SA" };
+        readonly string lang;
+        OcrEngine(string lang, Language l) { this.lang = lang; RecognizerLanguage = l; }
+
+        public Language RecognizerLanguage { get; }
+
+        static string Run(params string[] args)
+        {
+            var psi = new ProcessStartInfo("tesseract", string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using var p = Process.Start(psi)!;
+            p.ErrorDataReceived += (_, _) => { };
+            p.BeginErrorReadLine();
+            string o = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return o;
+        }
+
+        // The languages tesseract has installed, as Windows names them; none when tesseract is missing.
+        public static IReadOnlyList<Language> AvailableRecognizerLanguages
+        {
+            get
+            {
+                try { return Run("--list-langs").Split('\n').Select(l => l.Trim()).Where(Tags.ContainsKey).Select(l => new Language(Tags[l])).ToList(); }
+                catch (Exception) { return new List<Language>(); }
+            }
+        }
+
+        public static OcrEngine? TryCreateFromLanguage(Language l)
+        {
+            var code = Tags.FirstOrDefault(t => t.Value == l.LanguageTag).Key;
+            return code != null && AvailableRecognizerLanguages.Any(a => a.LanguageTag == l.LanguageTag) ? new OcrEngine(code, l) : null;
+        }
+
+        // The user's own language when tesseract reads it, else none.
+        public static OcrEngine? TryCreateFromUserProfileLanguages()
+        {
+            var mine = AvailableRecognizerLanguages.FirstOrDefault(l => l.LanguageTag.StartsWith(System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName, StringComparison.OrdinalIgnoreCase));
+            return mine == null ? null : TryCreateFromLanguage(mine);
+        }
+
+        // tesseract's TSV: level 5 rows are words, grouped into lines by block, paragraph and line number.
+        public Task<OcrResult> RecognizeAsync(SoftwareBitmap bitmap) => Task.Run(() =>
+        {
+            string png = Path.GetTempFileName();
+            try
+            {
+                bitmap.B.Save(png, ImageFormat.Png);
+                var r = new OcrResult();
+                string key = "";
+                // Windows' Arabic reader also reads the Latin letters among Arabic ones.
+                foreach (var row in Run(png, "stdout", "-l", lang == "ara" ? "ara+eng" : lang, "tsv").Split('\n').Skip(1).Select(l => l.TrimEnd('\r').Split('\t')))
+                {
+                    if (row.Length < 12 || row[0] != "5" || row[11].Trim().Length == 0) continue;
+                    string k = row[2] + "/" + row[3] + "/" + row[4];
+                    if (k != key) { r.Lines.Add(new OcrLine()); key = k; }
+                    r.Lines[^1].Words.Add(new OcrWord { Text = row[11], BoundingRect = new Rect { X = double.Parse(row[6]), Y = double.Parse(row[7]), Width = double.Parse(row[8]), Height = double.Parse(row[9]) } });
+                }
+                return r;
+            }
+            finally { File.Delete(png); }
+        });
+    }
+}
