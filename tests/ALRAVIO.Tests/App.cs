@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Reflection;
+using System.Text.Json.Nodes;
 using DraveNor;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -16,6 +18,7 @@ static class App
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
         // What xdg-open hands a deck to when no app takes it: nothing, rather than a real browser.
         Environment.SetEnvironmentVariable("BROWSER", "true");
+        Environment.SetEnvironmentVariable("ALRAVIO_SERVICES", Services.Shared.Origin);
         Data = WebWindow.Data;
         Directory.CreateDirectory(Data);
         // Mono's file dialogs open on the Desktop, and stop at an error where it is missing.
@@ -180,5 +183,43 @@ sealed class Page : WebWindow
         App.Until(() => { lock (Got) return Got.Any(g => g.GetProperty("t").GetString() == t && !g.TryGetProperty("step", out _) && (r = g).ValueKind != 0); }, seconds);
         return r;
     }
+
+    public JsonElement Ask(string op, object? args = null)
+    {
+        var m = JsonSerializer.SerializeToNode(args ?? new { })!.AsObject();
+        m["op"] = op;
+        return Ask(m);
+    }
+
+    public JsonElement[] Steps { get { lock (Got) return Got.Where(g => g.TryGetProperty("step", out _)).ToArray(); } }
 }
 
+// The stand-in web services (stubs/services.py) on this machine; every request they got is kept.
+sealed class Services : IDisposable
+{
+    public static readonly Services Shared = new();
+    readonly Process p;
+    public readonly int Port;
+    public readonly List<JsonElement> Sent = new();
+
+    public Services(int port = 0)
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "stubs", "services.py"))) dir = Path.GetDirectoryName(dir)!;
+        p = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(dir, "stubs", "services.py")}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true })!;
+        var first = new TaskCompletionSource<string>();
+        p.OutputDataReceived += (_, e) => {
+            if (e.Data == null) return;
+            if (e.Data.StartsWith("listening ")) first.TrySetResult(e.Data);
+            else lock (Sent) Sent.Add(JsonDocument.Parse(e.Data).RootElement.Clone());
+        };
+        p.BeginOutputReadLine();
+        Port = int.Parse(first.Task.Result.Split(' ')[1]);
+    }
+
+    public string Origin => "http://127.0.0.1:" + Port;
+
+    public JsonElement Last(string path) { lock (Sent) return Sent.Last(s => s.GetProperty("path").GetString()!.StartsWith(path)); }
+
+    public void Dispose() { p.StandardInput.Close(); p.WaitForExit(); }
+}
