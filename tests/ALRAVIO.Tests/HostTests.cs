@@ -52,9 +52,8 @@ public class HostTests
         Assert.Equal("Update Link: notes.txt is not a spreadsheet.", Error(p.Ask(new { op = "sheet.read", path = csv.Replace("prices.csv", "notes.txt") })));
     }
 
-    // Passes run alone; in the whole run Mono's open dialog does not always take the typed path and Return, and a
-    // dialog left open keeps the program from ending, so the starts after it time out.
-    [Fact(Skip = "xdotool does not answer Mono's open dialog reliably in the whole run")]
+    // Design from Text, the colour picker and the flags folder, each dialog answered with xdotool.
+    [Fact]
     public void DialogsAreAnsweredAsAPersonWould()
     {
         var dir = Directory.CreateDirectory(Path.Combine(Local, "docs")).FullName;
@@ -95,7 +94,22 @@ public class HostTests
             }
             Assert.Equal("#1280EF", Pick("mousemove 400 400 click 1").GetProperty("hex").GetString());
             Assert.Equal(JsonValueKind.Null, Pick("key Escape").GetProperty("hex").ValueKind);
+
+            // The flags folder: the Desktop (no styles in it) is refused; "Some flags" below it, clicked in the tree, is kept.
+            var desk = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+            File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(desk, "Some flags", "Round")).FullName, "Chad.png"), App.Png(30, 20, Color.Blue));
+            JsonElement Choose(string keys)
+            {
+                var ask = Task.Run(() => page.Ask(new { op = "flags.choose" }, s));
+                App.Sh("timeout", "30 xdotool search --sync --onlyvisible --name \"^Browse For Folder$\" windowfocus --sync %1 " + keys);
+                App.Key("Return");
+                return ask.Result;
+            }
+            Assert.Equal("That folder has no folders of flag pictures (.png) in it.", Error(Choose("")));
+            Assert.True(Choose("mousemove --window %1 110 134 click 1").GetProperty("ok").GetBoolean());
+            Assert.Equal(Path.Combine(desk, "Some flags"), page.Ask(new { op = "flags" }).GetProperty("root").GetString());
         } finally {
+            Store.SetKey("flagsFolder", "");
             App.On(s, () => { blue?.Close(); page.Dispose(); });
             App.Stop(t);
         }
