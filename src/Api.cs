@@ -146,6 +146,16 @@ static class Api
         return Ok(("b64", zip == null ? null : Convert.ToBase64String(zip)), ("log", log));
     }
 
+    // A local AI job on a worker: a stop trips its token at the next step; failures are worded for the person.
+    static async Task<Dictionary<string, object?>> Local(string t, LocalAI.Model m, Func<byte[], Action<double, string>, CancellationToken, byte[]> job, byte[] png)
+    {
+        using var cts = new CancellationTokenSource();
+        try { return B64(await Task.Run(() => job(png, (f, s) => { Step(t, f, s); if (Stopped.ContainsKey(t)) cts.Cancel(); }, cts.Token)), ""); }
+        catch (OperationCanceledException) when (cts.IsCancellationRequested) { return Cancelled(); }
+        catch (Exception e) { return Fail(LocalAI.Why(e, m)); }
+        finally { Stopped.TryRemove(t, out _); }
+    }
+
     // Apart from Route: TypeShaper needs WPF, and where that is missing only these ops fail to load.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     static Dictionary<string, object?> Shaper(string op, JsonElement j) => op switch {
@@ -243,6 +253,9 @@ static class Api
         case "ocr": Online.Ocr(Bytes(j), t); return null;
         case "deck.styles": Online.DeckStyles(t); return null;
         case "deck.create": Online.DeckCreate(Str(j, "text"), Str(j, "style"), j.TryGetValue("solid", out var so) && so.ValueKind == JsonValueKind.True, t); return null;
+        case "ai.status": return LocalAI.Status();
+        case "ai.enhance": return await Local(t, LocalAI.Upscaler, LocalAI.Upscale, Bytes(j));
+        case "ai.cutout": return await Local(t, LocalAI.Cutter, LocalAI.Cutout, Bytes(j));
         default: return Fail("Unknown op: " + op);
         }
     }

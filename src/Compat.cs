@@ -77,6 +77,8 @@ namespace System.Runtime.InteropServices
         [DllImport("libdl.so.2")] static extern IntPtr dlopen(string file, int mode);
 
         public static bool TryLoad(string path, out IntPtr handle) => (handle = dlopen(path, 2)) != IntPtr.Zero;
+
+        public static IntPtr Load(string path) => TryLoad(path, out var h) ? h : throw new DllNotFoundException(path);
     }
 }
 
@@ -85,6 +87,12 @@ namespace System.Runtime.CompilerServices
     // What the compiler calls for array[a..b].
     static partial class RuntimeHelpers
     {
+        // What the compiler fills a constant array with: mscorlib's, which this class hides.
+        static readonly Action<Array, RuntimeFieldHandle> Init = (Action<Array, RuntimeFieldHandle>)Delegate.CreateDelegate(
+            typeof(Action<Array, RuntimeFieldHandle>), typeof(object).Assembly.GetType(typeof(RuntimeHelpers).FullName!)!.GetMethod(nameof(InitializeArray))!);
+
+        public static void InitializeArray(Array array, RuntimeFieldHandle field) => Init(array, field);
+
         public static T[] GetSubArray<T>(T[] array, Range range)
         {
             var (at, n) = range.GetOffsetAndLength(array.Length);
