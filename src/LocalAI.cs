@@ -363,7 +363,7 @@ internal static class LocalAI
         step(0, $"{m.What}: getting its model, once ({mb} MB)…");
         using var hc = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
         hc.DefaultRequestHeaders.UserAgent.ParseAdd("ALRAVIO/1.75 (Windows)");
-        using var resp = hc.GetAsync(Program.Origin("https://huggingface.co") + m.Url[22..], HttpCompletionOption.ResponseHeadersRead, ct).GetAwaiter().GetResult();
+        using var resp = hc.GetAsync(Program.Origin("https://huggingface.co") + new Uri(m.Url).PathAndQuery, HttpCompletionOption.ResponseHeadersRead, ct).GetAwaiter().GetResult();
         resp.EnsureSuccessStatusCode();
         using var sin = resp.Content.ReadAsStream(ct);
         using var @out = File.Create(part);

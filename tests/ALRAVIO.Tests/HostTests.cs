@@ -22,6 +22,8 @@ public class HostTests
         var file = r.GetProperty("file").GetString()!;
         Assert.Equal("app", r.GetProperty("how").GetString());
         Assert.EndsWith("retouch/My-pic-pic-1.png", file);
+        // The desktop's picture app shows it; closed then, as its window would take the typing meant for the next dialogs.
+        App.Sh("timeout", "30 xdotool search --sync --onlyvisible --name My-pic-pic-1.png windowkill");
         Assert.Equal("Edit Image: nothing to edit.", Error(p.Ask(new { op = "picture.edit", doc = "d1", key = "k", data = "" })));
 
         Thread.Sleep(1100);
@@ -64,6 +66,8 @@ public class HostTests
         File.WriteAllBytes(Path.Combine(dir, "d.pdf"), PdfTests.MakePdf("BT /F1 12 Tf 10 50 Td (pdf words) Tj ET"));
         var t = App.Start();
         var s = StartForm.Main!;
+        // A person asks once the window shows its page; a dialog owned by a window not yet shown stays unmapped.
+        App.Js(s, "document.getElementById('version').textContent || null");
         var page = App.On(s, () => new Page());
         Form? blue = null;
         try {
