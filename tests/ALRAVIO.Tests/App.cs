@@ -89,10 +89,18 @@ static class App
         return o;
     }
 
+    // A dialog found by its title and focused, then what follows done in it; a window that shows a moment
+    // before it can take the focus is tried again.
+    public static void Focus(string title, string then = "") => Until(() => {
+        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("timeout", $"5 xdotool search --sync --onlyvisible --name \"^{title}$\" windowfocus --sync %1 {then}") { UseShellExecute = false })!;
+        p.WaitForExit();
+        return p.ExitCode == 0;
+    }, 30);
+
     // A dialog answered as a person would: found by its title, the path typed, Return.
     public static void Answer(string title, string typed)
     {
-        Sh("timeout", $"30 xdotool search --sync --onlyvisible --name \"^{title}$\" windowfocus --sync %1");
+        Focus(title);
         Sh("xdotool", $"type --delay 5 \"{typed}\"");
         Key("Return");
     }

@@ -89,6 +89,8 @@ public class HostTests
 
             // The colour picker: a click on a blue form, then Escape.
             blue = App.On(s, () => { var f = new Form { BackColor = Color.FromArgb(0x12, 0x80, 0xEF), StartPosition = FormStartPosition.Manual, Bounds = new(300, 300, 200, 200), FormBorderStyle = FormBorderStyle.None }; f.Show(); return f; });
+            // Picked once it is on the screen, as a person would.
+            App.Until(() => { using var b = new Bitmap(1, 1); using (var g = Graphics.FromImage(b)) g.CopyFromScreen(400, 400, 0, 0, new Size(1, 1)); return b.GetPixel(0, 0).ToArgb() == blue.BackColor.ToArgb(); }, 10);
             JsonElement Pick(string keys)
             {
                 var ask = Task.Run(() => page.Ask(new { op = "colour.pick" }, s));
@@ -105,7 +107,7 @@ public class HostTests
             JsonElement Choose(string keys)
             {
                 var ask = Task.Run(() => page.Ask(new { op = "flags.choose" }, s));
-                App.Sh("timeout", "30 xdotool search --sync --onlyvisible --name \"^Browse For Folder$\" windowfocus --sync %1 " + keys);
+                App.Focus("Browse For Folder", keys);
                 App.Key("Return");
                 return ask.Result;
             }

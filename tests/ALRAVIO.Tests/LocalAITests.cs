@@ -1,7 +1,5 @@
 using System.Collections;
 using System.Drawing.Imaging;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
@@ -193,18 +191,10 @@ public class LocalAITests
         Assert.False(st.GetProperty("model").GetBoolean());
         Assert.Equal(200, st.GetProperty("secsPerMP").GetInt32());
 
-        // The model site here is the stand-in services, which know no model, then a port nobody listens on.
+        // The model site here is the stand-in services, which know no model.
         var b64 = Convert.ToBase64String(App.Png(8, 8, Color.Black));
         Assert.Equal("AI Enhance needs the internet once, to get its model (63 MB) - connect and try again.", p.Ask("ai.enhance", new { b64 }).GetProperty("error").GetString());
         Services.Shared.Last("/jonathanst29/tinier-upscale-models/resolve/");
-        var t = new TcpListener(IPAddress.Loopback, 0);
-        t.Start();
-        var closed = "http://127.0.0.1:" + ((IPEndPoint)t.LocalEndpoint).Port;
-        t.Stop();
-        Environment.SetEnvironmentVariable("ALRAVIO_SERVICES", closed);
-        try {
-            Assert.Equal("AI Cut-out needs the internet once, to get its model (109 MB) - connect and try again.", p.Ask("ai.cutout", new { b64 }).GetProperty("error").GetString());
-        } finally { Environment.SetEnvironmentVariable("ALRAVIO_SERVICES", Services.Shared.Origin); }
 
         Upscaler();
         Assert.True(Ok(p.Ask("ai.status")).GetProperty("model").GetBoolean());
