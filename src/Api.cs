@@ -38,7 +38,6 @@ static class Api
     static List<string> Strs(Dictionary<string, JsonElement> j, string k)
         => j.TryGetValue(k, out var v) && v.ValueKind == JsonValueKind.Array ? v.EnumerateArray().Select(x => x.GetString() ?? "").ToList() : new();
 
-
     public static byte[] AsPng(byte[] data)
     {
         using var i = Image.FromStream(new MemoryStream(data));

@@ -1,7 +1,5 @@
 // Stand-in for the Windows Runtime's OCR and the streams Online.Ocr feeds it (the bitmap decoder is
 // WinRT.cs's): pictures are read by Debian's tesseract (eng, ara) as TSV word boxes.
-using System.Diagnostics;
-using System.Drawing.Imaging;
 
 namespace Windows.Foundation
 {
@@ -73,23 +71,16 @@ namespace Windows.Media.Ocr
 
         public Language RecognizerLanguage { get; }
 
-        static string Run(params string[] args)
-        {
-            var psi = new ProcessStartInfo("tesseract", string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            using var p = Process.Start(psi)!;
-            p.ErrorDataReceived += (_, _) => { };
-            p.BeginErrorReadLine();
-            string o = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return o;
-        }
+        // tesseract's stdout as text; the picture, when given, fed on its stdin.
+        static string Run(byte[]? png, params string[] args)
+            => System.Text.Encoding.UTF8.GetString(Ff.Run("tesseract", default, png == null ? null : i => i.Write(png, 0, png.Length), args));
 
         // The languages tesseract has installed, as Windows names them; none when tesseract is missing.
         public static IReadOnlyList<Language> AvailableRecognizerLanguages
         {
             get
             {
-                try { return Run("--list-langs").Split('\n').Select(l => l.Trim()).Where(Tags.ContainsKey).Select(l => new Language(Tags[l])).ToList(); }
+                try { return Run(null, "--list-langs").Split('\n').Select(l => l.Trim()).Where(Tags.ContainsKey).Select(l => new Language(Tags[l])).ToList(); }
                 catch (Exception) { return new List<Language>(); }
             }
         }
@@ -110,29 +101,17 @@ namespace Windows.Media.Ocr
         // tesseract's TSV: level 5 rows are words, grouped into lines by block, paragraph and line number.
         public Task<OcrResult> RecognizeAsync(SoftwareBitmap bitmap) => Task.Run(() =>
         {
-            string png = Path.GetTempFileName();
-            try
+            var r = new OcrResult();
+            string key = "";
+            // Windows' Arabic reader also reads the Latin letters among Arabic ones.
+            foreach (var row in Run(DraveNor.Pdf.Png(bitmap.Px, bitmap.PixelWidth, bitmap.PixelHeight), "stdin", "stdout", "-l", lang == "ara" ? "ara+eng" : lang, "tsv").Split('\n').Skip(1).Select(l => l.TrimEnd('\r').Split('\t')))
             {
-                using (var b = new Bitmap(bitmap.PixelWidth, bitmap.PixelHeight, PixelFormat.Format32bppPArgb))
-                {
-                    var d = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.WriteOnly, b.PixelFormat);
-                    for (int y = 0; y < b.Height; y++) System.Runtime.InteropServices.Marshal.Copy(bitmap.Px, y * b.Width * 4, d.Scan0 + y * d.Stride, b.Width * 4);
-                    b.UnlockBits(d);
-                    b.Save(png, ImageFormat.Png);
-                }
-                var r = new OcrResult();
-                string key = "";
-                // Windows' Arabic reader also reads the Latin letters among Arabic ones.
-                foreach (var row in Run(png, "stdout", "-l", lang == "ara" ? "ara+eng" : lang, "tsv").Split('\n').Skip(1).Select(l => l.TrimEnd('\r').Split('\t')))
-                {
-                    if (row.Length < 12 || row[0] != "5" || row[11].Trim().Length == 0) continue;
-                    string k = row[2] + "/" + row[3] + "/" + row[4];
-                    if (k != key) { r.Lines.Add(new OcrLine()); key = k; }
-                    r.Lines[^1].Words.Add(new OcrWord { Text = row[11], BoundingRect = new Rect { X = double.Parse(row[6]), Y = double.Parse(row[7]), Width = double.Parse(row[8]), Height = double.Parse(row[9]) } });
-                }
-                return r;
+                if (row.Length < 12 || row[0] != "5" || row[11].Trim().Length == 0) continue;
+                string k = row[2] + "/" + row[3] + "/" + row[4];
+                if (k != key) { r.Lines.Add(new OcrLine()); key = k; }
+                r.Lines[^1].Words.Add(new OcrWord { Text = row[11], BoundingRect = new Rect { X = double.Parse(row[6]), Y = double.Parse(row[7]), Width = double.Parse(row[8]), Height = double.Parse(row[9]) } });
             }
-            finally { File.Delete(png); }
+            return r;
         });
     }
 }
