@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.Net;
 using System.Net.Sockets;
 
@@ -19,15 +18,6 @@ public class OnlineTests
 
     static string Error(JsonElement a) { Assert.False(a.GetProperty("ok").GetBoolean(), a.ToString()); return a.GetProperty("error").GetString()!; }
     static JsonElement Ok(JsonElement a) { Assert.True(a.GetProperty("ok").GetBoolean(), a.ToString()); return a; }
-
-    static string Png(int w, int h, Action<Graphics> draw)
-    {
-        using var b = new Bitmap(w, h, PixelFormat.Format32bppArgb);
-        using (var g = Graphics.FromImage(b)) draw(g);
-        using var m = new MemoryStream();
-        b.Save(m, ImageFormat.Png);
-        return Convert.ToBase64String(m.ToArray());
-    }
 
     // Points the online origins somewhere else for one call, then back at the stand-in services.
     static T Through<T>(string origin, Func<T> f)
@@ -155,7 +145,7 @@ public class OnlineTests
     {
         var p = Pg;
         Keys(gemini: "AIza-1");
-        var a = Ok(p.Ask("caption", new { b64 = Png(40, 20, g => g.Clear(Color.FromArgb(40, 70, 200))) }));
+        var a = Ok(p.Ask("caption", new { b64 = Convert.ToBase64String(App.Png(40, 20, Color.FromArgb(40, 70, 200))) }));
         Assert.Equal(new[] { "blue", "wide" }, a.GetProperty("labels").EnumerateArray().Select(x => x.GetString()));
         Assert.Equal((40, 20), (a.GetProperty("w").GetInt32(), a.GetProperty("h").GetInt32()));
         Assert.StartsWith("Could not look at it:", Error(p.Ask("caption", new { b64 = Convert.ToBase64String(new byte[] { 1, 2, 3 }) })));
@@ -186,12 +176,11 @@ public class OnlineTests
     [Fact]
     public void OcrReadsWordsWithBoxesAsFractions()
     {
-        var b64 = Png(600, 200, g => {
-            g.Clear(Color.White);
+        var b64 = Convert.ToBase64String(App.Png(600, 200, Color.White, g => {
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
             using var f = new Font(FontFamily.GenericSansSerif, 40);
             g.DrawString("HELLO WORLD", f, Brushes.Black, 60, 60);
-        });
+        }));
         var a = Ok(Pg.Ask("ocr", new { b64 }));
         var line = a.GetProperty("lines")[0];
         Assert.Equal("HELLO WORLD", line.GetProperty("s").GetString());
