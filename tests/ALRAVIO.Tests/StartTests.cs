@@ -83,11 +83,14 @@ public class StartTests
             Assert.Contains("trialStart", File.ReadAllText(file));
         } finally { App.Stop(t); }
 
+        // Ended, and only the drawing window opens: its page checks the trial too.
         Licence.Mode = "";
         File.WriteAllText(file, JsonSerializer.Serialize(new { trialStart = DateTime.UtcNow.AddDays(-15).ToString("o") }));
+        File.WriteAllText(Path.Combine(App.Data, "prefs.json"), "{\"startWindow\": false}");
         t = App.Start(fresh: false);
         try {
             App.Until(() => Licence.Mode == "expired");
+            Assert.False(App.On(StartForm.Main!, () => StartForm.Main!.Visible));
             using var http = new HttpClient();
             var answer = http.GetStringAsync("http://127.0.0.1:3916/api/kbtup/status").Result;
             Assert.Contains("free trial has ended", answer);
