@@ -210,11 +210,17 @@ sealed class Services : IDisposable
     public readonly int Port;
     public readonly List<JsonElement> Sent = new();
 
-    public Services(int port = 0)
+    // The checkout's stubs folder, found from the test build's folder.
+    public static string Stub(string name)
     {
         var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "stubs", "services.py"))) dir = Path.GetDirectoryName(dir)!;
-        p = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(dir, "stubs", "services.py")}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true })!;
+        while (!File.Exists(Path.Combine(dir, "stubs", name))) dir = Path.GetDirectoryName(dir)!;
+        return Path.Combine(dir, "stubs", name);
+    }
+
+    public Services(int port = 0)
+    {
+        p = Process.Start(new ProcessStartInfo("python3", $"\"{Stub("services.py")}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true })!;
         var first = new TaskCompletionSource<string>();
         p.OutputDataReceived += (_, e) => {
             if (e.Data == null) return;

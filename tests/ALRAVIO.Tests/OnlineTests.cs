@@ -59,6 +59,24 @@ public class OnlineTests
     }
 
     [Fact]
+    public void ClaudeAppStartsWithTheTextOnTheClipboard()
+    {
+        // The stand-in app installed where Online.ClaudeApp looks, in the tests' own data home.
+        _ = App.Data;
+        var exe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AnthropicClaude", "claude.exe");
+        App.Sh("install", $"-D -m 755 \"{Services.Stub("claude-app.sh")}\" \"{exe}\"");
+        var t = App.Start();
+        try {
+            var s = StartForm.Main!;
+            var r = App.Js(s, "call('claude.app', { text: '  Draw a cat\\n' })");
+            Assert.True(r.GetProperty("installed").GetBoolean() && r.GetProperty("copied").GetBoolean(), r.ToString());
+            var log = Path.Combine(Path.GetDirectoryName(exe)!, "claude.log");
+            App.Until(() => File.Exists(log) && File.ReadAllText(log).StartsWith("started "));
+            Assert.Equal("Draw a cat", App.Sh("timeout", "10 xclip -o -selection clipboard"));
+        } finally { App.Stop(t); File.Delete(exe); }
+    }
+
+    [Fact]
     public void ClaudeForcesModelAndEffortAndAsksFallbackByModel()
     {
         var p = Pg;
