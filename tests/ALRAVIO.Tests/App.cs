@@ -210,7 +210,7 @@ sealed class Services : IDisposable
     public readonly int Port;
     public readonly List<JsonElement> Sent = new();
 
-    // The checkout's stubs folder, found from the test build's folder.
+    // A file in the checkout's stubs folder, found by walking up from the test build's folder.
     public static string Stub(string name)
     {
         var dir = AppContext.BaseDirectory;
