@@ -35,8 +35,10 @@ internal static class GradTemplate
             // gets a valid extent.
             var cx = Math.Max(1L, (long)(part.w * Emu));
             var cy = Math.Max(1L, (long)(part.h * Emu));
+            // The frame is turned and flipped as the part is; Fill's centre is measured in that frame.
+            var turn = (part.tr.rot != 0 ? $" rot=\"{(long)Math.Round(part.tr.rot * 60000)}\"" : "") + (part.tr.fh ? " flipH=\"1\"" : "") + (part.tr.fv ? " flipV=\"1\"" : "");
             sp.Append($"<p:sp><p:nvSpPr><p:cNvPr id=\"{id++}\" name=\"{name}\"/><p:cNvSpPr/><p:nvPr/></p:nvSpPr><p:spPr>")
-                .Append($"<a:xfrm><a:off x=\"{(long)(part.l * Emu)}\" y=\"{(long)(part.t * Emu)}\"/><a:ext cx=\"{cx}\" cy=\"{cy}\"/></a:xfrm>")
+                .Append($"<a:xfrm{turn}><a:off x=\"{(long)(part.l * Emu)}\" y=\"{(long)(part.t * Emu)}\"/><a:ext cx=\"{cx}\" cy=\"{cy}\"/></a:xfrm>")
                 .Append($"<a:prstGeom prst=\"rect\"><a:avLst/></a:prstGeom>")
                 .Append(fill)
                 .Append($"<a:ln><a:noFill/></a:ln></p:spPr></p:sp>");

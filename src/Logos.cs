@@ -4,19 +4,20 @@ namespace DraveNor;
 
 /// <summary>The libraries a person has built themselves - together with everything they have set aside.
 /// logos.json is the list, names.json a rename of one of the shipped entries, hidden.json what has
-/// been set aside. Unreadable file - start from empty.</summary>
+/// been set aside. Unreadable file - start from empty, but a change is refused rather than written over it.</summary>
 internal static class Logos
 {
     private static readonly object Lock = new();
     private static readonly string Dir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VALNOVIK", "ALRAVIO", "Logos");
 
-    private static T Read<T>(string name) where T : new()
+    private static T Read<T>(string name, bool keep = false) where T : new()
     {
         // A missing, empty or unparsable file, or one that holds JSON null, all give a fresh empty
-        // value, so callers never see null.
+        // value, so callers never see null; with keep, a file that cannot be read throws instead,
+        // so a change is not written over entries that are only out of reach.
         try { var f = Path.Combine(Dir, name); return System.IO.File.Exists(f) ? JsonSerializer.Deserialize<T>(System.IO.File.ReadAllText(f)) ?? new T() : new T(); }
-        catch (Exception) { return new T(); }
+        catch (Exception) when (!keep) { return new T(); }
     }
 
     private static bool Write(string name, object o)
@@ -27,11 +28,11 @@ internal static class Logos
         catch (Exception) { return false; }
     }
 
-    private static List<Dictionary<string, string>> List() => Read<List<Dictionary<string, string>>>("logos.json");
-    private static Dictionary<string, List<string>> State() => Read<Dictionary<string, List<string>>>("hidden.json");
+    private static List<Dictionary<string, string>> List(bool keep = false) => Read<List<Dictionary<string, string>>>("logos.json", keep);
+    private static Dictionary<string, List<string>> State(bool keep = false) => Read<Dictionary<string, List<string>>>("hidden.json", keep);
 
     /// <summary>Renames of shipped logos: id => name.</summary>
-    public static Dictionary<string, string> Renamed() => Read<Dictionary<string, string>>("names.json");
+    public static Dictionary<string, string> Renamed(bool keep = false) => Read<Dictionary<string, string>>("names.json", keep);
 
     /// <summary>True when an icon entry is a logo, and so belongs to this library.</summary>
     public static bool IsLogo(Dictionary<string, object?> e)
@@ -101,7 +102,7 @@ internal static class Logos
 
         lock (Lock)
         {
-            var list = List();
+            var list = List(true);
             // Ids of added logos are "k" plus four digits, so the next one is one past the highest
             // number found; an empty list starts at k0001. An id whose digits do not parse counts
             // as 0.
@@ -135,10 +136,10 @@ internal static class Logos
         if (!System.Text.RegularExpressions.Regex.IsMatch(id, "^[a-z][0-9]{4}$")) return Api.Fail("No such logo.", false);
         lock (Lock)
         {
-            var list = List();
+            var list = List(true);
             var mine = list.FirstOrDefault(e => e.GetValueOrDefault("id") == id);
             if (mine is not null) { mine["name"] = name; return Write("logos.json", list) ? Api.Ok() : Api.Fail("Could not rename it.", false); }
-            var renamed = Renamed();
+            var renamed = Renamed(true);
             renamed[id] = name;
             return Write("names.json", renamed) ? Api.Ok() : Api.Fail("Could not rename it.", false);
         }
@@ -150,7 +151,7 @@ internal static class Logos
         if (!System.Text.RegularExpressions.Regex.IsMatch(id, "^[a-z][0-9]{4}$")) return Api.Fail("No such logo.", false);
         lock (Lock)
         {
-            var s = State();
+            var s = State(true);
             // Kept unique and in ordinal order, so deleting the same id twice leaves hidden.json
             // unchanged.
             s["deleted"] = (s.GetValueOrDefault("deleted") ?? []).Append(id).Distinct(StringComparer.Ordinal).OrderBy(x => x, StringComparer.Ordinal).ToList();
@@ -167,7 +168,7 @@ internal static class Logos
         lock (Lock)
         {
             var logoIds = all.Where(IsLogo).Select(e => e["id"]?.ToString() ?? "").ToHashSet();
-            var s = State();
+            var s = State(true);
             var del = s.GetValueOrDefault("deleted") ?? [];
             // "icons" keeps logos and added "k" ids set aside; anything else keeps only the icons
             // set aside, which brings the logos back. The restored list is carried over as it

@@ -1895,6 +1895,9 @@ internal static class Pdf
                 p.Rough++;
                 return;
             }
+
+            // XML cannot hold control chars, so the text written in the picture's place leaves them out.
+            s = new string(s.Where(ch => ch >= ' ' || ch == '\t').ToArray());
         }
 
         var left = vis.Min(c => c.L);

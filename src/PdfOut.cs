@@ -336,6 +336,10 @@ internal static class PdfOut
         return "<FEFF" + string.Concat(Encoding.BigEndianUnicode.GetBytes(v).Select(b => b.ToString("X2"))) + ">";
     }
 
+    // A URI is ASCII: bytes past it are %-escaped as UTF-8, and (, ) and \ are escaped in the string.
+    private static string UriText(string v) => "(" + string.Concat(Encoding.UTF8.GetBytes(v).Select(b =>
+        b >= 128 || b < 32 ? "%" + b.ToString("X2") : b is (byte)'(' or (byte)')' or (byte)'\\' ? "\\" + (char)b : ((char)b).ToString())) + ")";
+
     /// <summary>Page object numbers in document order from the catalog's page tree.</summary>
     private static List<int> PageList(SortedDictionary<int, Obj> objs, int root)
     {
@@ -375,12 +379,18 @@ internal static class PdfOut
                 var (x, y, w, h) = (l.R[0], l.R[1], l.R[2], l.R[3]);
                 string rect = $"/Rect [{N(x)} {N(y)} {N(x + w)} {N(y + h)}]";
                 if (l.Url != null)
-                    refs.Add(Add($"<< /Type /Annot /Subtype /Link {rect} /Border [0 0 0] /A << /S /URI /URI {Text(l.Url)} >> >>"));
+                    refs.Add(Add($"<< /Type /Annot /Subtype /Link {rect} /Border [0 0 0] /A << /S /URI /URI {UriText(l.Url)} >> >>"));
                 else if (l.Page >= 1 && l.Page <= pages.Count)
                     refs.Add(Add($"<< /Type /Annot /Subtype /Link {rect} /Border [0 0 0] /Dest [{pages[l.Page - 1]} 0 R /Fit] >>"));
             }
+            var more = string.Join(" ", refs.Select(x => x + " 0 R"));
             if (refs.Count > 0 && !objs[pages[pi]].Body.Contains("/Annots"))
-                objs[pages[pi]].Body = AddKey(objs[pages[pi]].Body, "/Annots [" + string.Join(" ", refs.Select(x => x + " 0 R")) + "]");
+                objs[pages[pi]].Body = AddKey(objs[pages[pi]].Body, "/Annots [" + more + "]");
+            // A page taken over from the source may have annotations already: the links join its
+            // array, whether the page holds it or points to it.
+            else if (refs.Count > 0 && Regex.Match(objs[pages[pi]].Body, @"/Annots\s*(?:(\d+)\s+\d+\s+R|\[)") is { Success: true } am
+                && (am.Groups[1].Success ? objs.GetValueOrDefault(int.Parse(am.Groups[1].Value, CultureInfo.InvariantCulture)) : objs[pages[pi]]) is { } into)
+                into.Body = into.Body.Insert(am.Groups[1].Success ? into.Body.IndexOf('[') + 1 : am.Index + am.Length, more + " ");
         }
         if (o.TryGetProperty("outline", out var ol) && ol.ValueKind == JsonValueKind.Array && ol.GetArrayLength() > 0)
         {

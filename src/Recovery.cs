@@ -172,9 +172,9 @@ static class Recovery
         var images = new Dictionary<string, string>();
         var missing = 0;
         var pdir = Path.Combine(dir, "pics");
-        // If two files share a name with different extensions, ToDictionary throws, and the
-        // exception leaves this method.
-        var files = Directory.Exists(pdir) ? Directory.EnumerateFiles(pdir).ToDictionary(p => Path.GetFileNameWithoutExtension(p), p => p) : new();
+        // Two files share a name when a picture was stored again as another type; the newest is
+        // the picture.
+        var files = Directory.Exists(pdir) ? Directory.EnumerateFiles(pdir).GroupBy(p => Path.GetFileNameWithoutExtension(p)).ToDictionary(g => g.Key, g => g.OrderBy(File.GetLastWriteTimeUtc).Last()) : new();
         if (orig.TryGetProperty("pics", out var pp) && pp.ValueKind == JsonValueKind.Array)
             foreach (var e in pp.EnumerateArray()) {
                 var nid = e.GetString() ?? "";

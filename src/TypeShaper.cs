@@ -203,7 +203,7 @@ public static bool Rtl(string s, string dir)
     if (dir == "ltr") return false;
     foreach (var c in s)
     {
-        if (IsR(c)) return true;
+        if (IsR(c) && !IsNum(c)) return true;
         // Any letter that is not right-to-left decides left-to-right; digits and punctuation are
         // skipped.
         if (char.IsLetter(c)) return false;
@@ -256,8 +256,8 @@ private static int[] Levels(string s, bool rtl)
         // falls back to the paragraph level.
         int e = i; while (e < n && lv[e] == -1) e++;
         int bef = i > 0 ? lv[i - 1] % 2 : parl;
-        int aft = e >= n ? parl : t[e] == 2 ? (parl == 1 || bef == 1 ? 1 : 0) : lv[e] % 2;
         if (i > 0 && t[i - 1] == 2) bef = lv[i - 1] == 2 ? 1 : 0;
+        int aft = e >= n ? parl : t[e] == 2 ? (parl == 1 || bef == 1 ? 1 : 0) : lv[e] % 2;
         // Example: in a left-to-right line, Hebrew, space, Hebrew gives bef = aft = 1, so the
         // space takes level 1 and reverses with its neighbours.
         int seq = bef == aft ? bef == 1 ? 1 : parl == 1 ? 2 : 0 : parl;

@@ -137,6 +137,10 @@ public class HostTests
             Assert.Equal(1, System.Text.RegularExpressions.Regex.Matches(slide, "<p:sp>").Count);
         }
         Assert.Equal(JsonValueKind.Null, p.Ask(new { op = "ppt.gradient", parts = new[] { Part("M 0 0 G L 0 0 1 1 1 #FF0000 0 1") } }).GetProperty("b64").ValueKind);
+        // A turned and flipped part keeps its turn and flip, which its fill was measured in.
+        var turned = p.Ask(new { op = "ppt.gradient", parts = new[] { new { spec = "M 0 0 G R 200 100 300 100 1 #FF0000 0 1", k = 4, col = "#FF0000", l = 100, t = 50, w = 200, h = 100, rot = 30, fh = true } } });
+        using (var zip = new ZipArchive(new MemoryStream(Bytes(turned))))
+            Assert.Contains("<a:xfrm rot=\"1800000\" flipH=\"1\">", new StreamReader(zip.GetEntry("ppt/slides/slide1.xml")!.Open()).ReadToEnd());
 
         var staged = p.Ask(new { op = "ppt.stage", b64 = B64(deck) }).GetProperty("path").GetString()!;
         Assert.Equal(deck, File.ReadAllBytes(staged));
@@ -234,6 +238,11 @@ public class HostTests
             Assert.Equal("No such logo.", Error(p.Ask(new { op = "logo.delete", id = bad })));
         }
         Assert.Equal("Type a name for it.", Error(p.Ask(new { op = "logo.rename", id = "k0011", name = " " })));
+
+        // A list that cannot be read is left as it is rather than written over.
+        File.WriteAllText(Path.Combine(logos, "logos.json"), "[{\"id\":\"k0009\"");
+        Assert.False(p.Ask(add).GetProperty("ok").GetBoolean());
+        Assert.Equal("[{\"id\":\"k0009\"", File.ReadAllText(Path.Combine(logos, "logos.json")));
     }
 
     [Fact]
@@ -296,6 +305,14 @@ public class HostTests
         pfc.AddFontFile(tmp);
         Assert.Equal("DejaVu Serif", pfc.Families[0].Name);
         Assert.Equal("That font is not on this PC.", Error(p.Ask(new { op = "font.data", ps = "Nope" })));
+    }
+
+    [Fact]
+    public void NumbersAfterHebrewInALeftToRightLineStayWithIt()
+    {
+        var levels = typeof(TypeShaper).GetMethod("Levels", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        // The space between the numbers sits between them, so it reverses with the Hebrew as they do.
+        Assert.Equal([1, 1, 1, 2, 2, 1, 2, 2], (int[])levels.Invoke(null, ["\u05d0\u05d1 12 34", false])!);
     }
 
     [Fact]

@@ -11,7 +11,8 @@ public class PdfTests
 
     static readonly Encoding L1 = Encoding.GetEncoding("ISO-8859-1");
 
-    // A 200 x 100 pt PDF with one page per content stream; each page has Helvetica as F1 and a 2 x 2 picture as Im1.
+    // A 200 x 100 pt PDF with one page per content stream; each page has Helvetica as F1, a 2 x 2 picture as Im1,
+    // a form as Fm1 whose text holds a control char, and a link of its own.
     public static byte[] MakePdf(params string[] pages)
     {
         var objs = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", "" };
@@ -19,10 +20,11 @@ public class PdfTests
         foreach (var c in pages) {
             var n = objs.Count + 1;
             kids.Add(n + " 0 R");
-            objs.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 100] /Resources << /Font << /F1 {n + 2} 0 R >> /XObject << /Im1 {n + 3} 0 R >> >> /Contents {n + 1} 0 R >>");
+            objs.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 100] /Resources << /Font << /F1 {n + 2} 0 R >> /XObject << /Im1 {n + 3} 0 R /Fm1 {n + 4} 0 R >> >> /Contents {n + 1} 0 R /Annots [<< /Type /Annot /Subtype /Link /Rect [0 0 10 10] /Border [0 0 0] >>] >>");
             objs.Add($"<< /Length {c.Length} >>\nstream\n{c}\nendstream");
             objs.Add("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>");
             objs.Add("<< /Type /XObject /Subtype /Image /Width 2 /Height 2 /ColorSpace /DeviceRGB /BitsPerComponent 8 /Length 12 >>\nstream\n\u00ff\0\0\0\u00ff\0\0\0\u00ff\u00ff\u00ff\u00ff\nendstream");
+            objs.Add($"<< /Type /XObject /Subtype /Form /BBox [0 0 200 100] /Resources << /Font << /F1 {n + 2} 0 R >> >> /Length 33 >>\nstream\nBT /F1 20 Tf 10 60 Td (A\u0001B) Tj ET\nendstream");
         }
         objs[1] = $"<< /Type /Pages /Kids [{string.Join(" ", kids)}] /Count {kids.Count} >>";
         var sb = new StringBuilder("%PDF-1.4\n");
@@ -58,6 +60,9 @@ public class PdfTests
         var pic = r.GetProperty("pics").EnumerateObject().Single().Value;
         Assert.NotEmpty(pic.EnumerateObject());
         Assert.Equal("not a PDF that can be read", p.Ask(new { op = "pdf.read", b64 = "AAAA" }).GetProperty("error").GetString());
+        // Text in a form cannot be made a picture, and is written without its control char.
+        var form = p.Ask(new { op = "pdf.read", b64 = Convert.ToBase64String(MakePdf("/Fm1 Do")), png = 0 }).GetProperty("pages")[0].GetProperty("svg").GetString()!;
+        Assert.Contains(">AB</text>", System.Xml.Linq.XDocument.Parse(form).ToString());
     }
 
     [Fact]
@@ -104,6 +109,13 @@ public class PdfTests
         Assert.Equal("not a PDF that can be read", p.Ask(new { op = "pdf.read", b64 = Convert.ToBase64String(locked) }).GetProperty("error").GetString());
         Assert.Equal(-1, Pages(locked, "wrong"));
         Assert.Equal(2, Pages(locked, "secret"));
+
+        // A page taken over keeps its own link beside the new one, whose URI is ASCII.
+        var kept = L1.GetString(Convert.FromBase64String(Page.New().Ask(new { op = "pdf.compose", src = Convert.ToBase64String(MakePdf(Drawing)),
+            pages = new[] { new { src = 1, links = new[] { new { r = new[] { 10, 10, 50, 20 }, url = "https://example.org/a(b)/\u00fc" } } } } }).GetProperty("b64").GetString()!));
+        var link = System.Text.RegularExpressions.Regex.Match(kept, @"(\d+) 0 obj\s*<< /Type /Annot /Subtype /Link .* /URI \(https://example.org/a\\\(b\\\)/%C3%BC\)");
+        Assert.True(link.Success, kept);
+        Assert.Matches($@"/Annots\s*\[\s*{link.Groups[1].Value} 0 R <<", kept);
     }
 
     // pdfium's own page count with a password, -1 when it will not open.

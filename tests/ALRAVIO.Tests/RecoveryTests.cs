@@ -27,6 +27,10 @@ public class RecoveryTests
             App.Until(() => File.Exists(Path.Combine(Dir, id, "drawing.json")) && Directory.GetFiles(Path.Combine(Dir, id, "pics")).Length == 1);
             // What an unexpected stop leaves behind.
             Copy(Dir, kept);
+            // The picture was once stored as another type before: the newer file is the picture.
+            var older = Path.ChangeExtension(Directory.GetFiles(Path.Combine(kept, id, "pics"))[0], ".gif");
+            File.WriteAllBytes(older, [0]);
+            File.SetLastWriteTimeUtc(older, DateTime.UtcNow.AddHours(-1));
             var d = DocForm.Front!;
             App.On(d, () => d.Close());
         } finally { App.Stop(t); }
