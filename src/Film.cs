@@ -512,8 +512,8 @@ namespace DraveNor
                     write(px, done);
                     done++;
                     // Progress is reported every fourth frame; a true return stops the render by
-                    // throwing.
-                    if (done % 4 == 0 && progress(done, total)) throw new OperationCanceledException();
+                    // throwing, once this scene and the next have let go of their feeds and pictures.
+                    if (done % 4 == 0 && progress(done, total)) { sc.Unload(); next?.Unload(); throw new OperationCanceledException(); }
                 }
                 sc.Unload();
             }

@@ -92,7 +92,7 @@ namespace DraveNor
                 var m = await file.Properties.GetMusicPropertiesAsync();
                 d["dur"] = m.Duration.TotalSeconds;
             }
-            catch (Exception) { }
+            catch (Exception) { return Api.Fail("Music: " + Path.GetFileName(path) + " is not a track ALRAVIO can play.", true); }
             return d;
         }
     }

@@ -157,7 +157,7 @@ internal static class Online
         // The exe is preferred; the scheme is used only when the exe is missing but the registry
         // key exists.
         try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(File.Exists(exe) ? exe : "claude://") { UseShellExecute = true }); }
-        catch (Exception) { }
+        catch (Exception e) { return Api.Fail("Claude's desktop app did not open: " + e.Message, false); }
         return Api.Ok(("installed", true), ("copied", text.Trim().Length > 0));
     }
 
@@ -363,7 +363,7 @@ internal static class Online
             ms.Seek(0);
             var dec = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(ms);
             // Bgra8 premultiplied is a pixel format the OCR engine accepts.
-            var sb = await dec.GetSoftwareBitmapAsync(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied);
+            using var sb = await dec.GetSoftwareBitmapAsync(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied);
             int W = sb.PixelWidth, H = sb.PixelHeight;
 
             var recog = Windows.Media.Ocr.OcrEngine.AvailableRecognizerLanguages;

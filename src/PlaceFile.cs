@@ -66,8 +66,8 @@ internal static class PlaceFile
         if (data.Length < 4 || data[0] != 0x50 || data[1] != 0x4B) return Api.Fail("Nothing to open in PowerPoint.");
         string docs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "ALRAVIO");
         // Each invalid file-name character becomes '-', so "a/b" gives "a-b"; an empty name falls
-        // back to the folder name.
-        string baseName = new string((name.Length == 0 ? "ALRAVIO" : name).Select(ch => System.IO.Path.GetInvalidFileNameChars().Contains(ch) ? '-' : ch).ToArray()).Trim();
+        // back to the folder name, as does a name of spaces alone.
+        string baseName = new string((name.Trim().Length == 0 ? "ALRAVIO" : name).Select(ch => System.IO.Path.GetInvalidFileNameChars().Contains(ch) ? '-' : ch).ToArray()).Trim();
         try
         {
             Directory.CreateDirectory(docs);

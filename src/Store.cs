@@ -74,7 +74,7 @@ internal static class Store
             else foreach (var key in (string[]) ["startWindow"])
                 if (j.TryGetValue(key, out var v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False) p[key] = v;
             Save(PrefsFile, p);
-            var ks = Load<Dictionary<string, string>>(KeysFile) ?? new();
+            var ks = Load<Dictionary<string, string>>(KeysFile, true) ?? new();
             if (!(j.TryGetValue("reset", out var rs2) && rs2.ValueKind == JsonValueKind.True))
                 foreach (var key in new[] { "googleKey", "geminiKey", "geminiModel", "claudeKey", "claudeModel", "claudeEffort", "flagsFolder" })
                     if (j.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.String) ks[key] = (v.GetString() ?? "").Trim();
@@ -86,7 +86,7 @@ internal static class Store
     /// Returns "" both when the key is absent and when its stored value is null.
     /// </summary>
     public static string Key(string k) { lock (Lock) { var ks = Load<Dictionary<string, string>>(KeysFile) ?? new(); return ks.TryGetValue(k, out var v) ? v ?? "" : ""; } }
-    public static void SetKey(string k, string v) { lock (Lock) { var ks = Load<Dictionary<string, string>>(KeysFile) ?? new(); if (v.Length == 0) ks.Remove(k); else ks[k] = v; Save(KeysFile, ks); } }
+    public static void SetKey(string k, string v) { lock (Lock) { var ks = Load<Dictionary<string, string>>(KeysFile, true) ?? new(); if (v.Length == 0) ks.Remove(k); else ks[k] = v; Save(KeysFile, ks); } }
     /// <summary>
     /// An unknown or empty saved model falls back to the default, so the ClaudeModels lookup in
     /// Prefs never throws.
@@ -99,11 +99,11 @@ internal static class Store
     public static string GeminiText => Key("geminiTextModel") is { Length: > 0 } m ? m : "gemini-2.5-flash";
 
     /// <summary>
-    /// A missing, unreadable or malformed file yields a fresh empty T, so the next Save overwrites
-    /// a corrupt file.
+    /// A missing, unreadable or malformed file yields a fresh empty T; with keep, an unreadable or
+    /// malformed one throws instead, so a Save does not write over keys that are only out of reach.
     /// </summary>
-    private static T Load<T>(string file) where T : new()
-    { try { return File.Exists(file) ? JsonSerializer.Deserialize<T>(File.ReadAllText(file)) ?? new() : new(); } catch { return new(); } }
+    private static T Load<T>(string file, bool keep = false) where T : new()
+    { try { return File.Exists(file) ? JsonSerializer.Deserialize<T>(File.ReadAllText(file)) ?? new() : new(); } catch when (!keep) { return new(); } }
     /// <summary>
     /// Write failures are swallowed, so callers get no signal that nothing was saved.
     /// </summary>
