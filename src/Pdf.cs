@@ -574,7 +574,9 @@ internal static class Pdf
     /// </summary>
     private static string Esc(string s)
     {
-        return s.Replace("&", "&amp;", StringComparison.Ordinal)
+        // XML cannot hold control chars, so a line written as text when no picture could be made of
+        // it, or a font name, leaves them out.
+        return new string(s.Where(ch => ch >= ' ' || ch == '\t').ToArray()).Replace("&", "&amp;", StringComparison.Ordinal)
             .Replace("<", "&lt;", StringComparison.Ordinal)
             .Replace(">", "&gt;", StringComparison.Ordinal)
             .Replace("\"", "&quot;", StringComparison.Ordinal);
@@ -1895,9 +1897,6 @@ internal static class Pdf
                 p.Rough++;
                 return;
             }
-
-            // XML cannot hold control chars, so the text written in the picture's place leaves them out.
-            s = new string(s.Where(ch => ch >= ' ' || ch == '\t').ToArray());
         }
 
         var left = vis.Min(c => c.L);
