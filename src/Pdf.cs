@@ -245,7 +245,7 @@ internal static class Pdf
     [DllImport(Dll, EntryPoint = "FPDFText_GetText")]
     private static extern int FPDFText_GetText(nint tp, int start, int count, [Out] ushort[] result);
 
-    /// <summary>Test-only: bring the pdfium native library in without running the conversion.</summary>
+    /// <summary>Brings the pdfium native library in without running a conversion.</summary>
     internal static void InitLib()
     {
         Init();
@@ -318,7 +318,7 @@ internal static class Pdf
     }
 
     /// <summary>PNG where the page has transparency, JPEG where it doesn't and there is area enough for the smaller encode to matter.</summary>
-    private static (byte[] Data, string Mime, int W, int H)? Encode(nint bmp, bool forceAlpha = false)
+    private static (byte[] Data, string Mime, int W, int H)? Encode(nint bmp, bool forcePng = false)
     {
         if (bmp == IntPtr.Zero)
         {
@@ -388,29 +388,29 @@ internal static class Pdf
         // PNG is used when there is transparency, when the caller forces it, when the image is at
         // most 160,000 pixels (e.g. 400x400) or when not on Windows. Only the JPEG path uses
         // System.Drawing, which is Windows-only.
-        if (alpha || forceAlpha || (long)w * h <= 160_000 || !OperatingSystem.IsWindows())
+        if (alpha || forcePng || (long)w * h <= 160_000 || !OperatingSystem.IsWindows())
         {
             // premultiplied is false here: pdfium's page bitmaps are passed through as they are,
             // with no un-premultiply.
             return (Png(px, w, h, false), "image/png", w, h);
         }
 
-        using var bmp2 = new Bitmap(w, h, PixelFormat.Format32bppArgb);
-        var data = bmp2.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly,
+        using var bitmap = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+        var data = bitmap.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly,
             PixelFormat.Format32bppArgb);
         for (var y = 0; y < h; y++)
         {
             Marshal.Copy(px, y * w * 4, data.Scan0 + (y * data.Stride), w * 4);
         }
 
-        bmp2.UnlockBits(data);
+        bitmap.UnlockBits(data);
         // Looks up the system JPEG encoder so a quality parameter can be passed. Bitmap.Save with
         // a plain format would use the default quality.
         var codec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
         using var ep = new EncoderParameters(1);
         ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 90L);
         using var ms = new MemoryStream();
-        bmp2.Save(ms, codec, ep);
+        bitmap.Save(ms, codec, ep);
         return (ms.ToArray(), "image/jpeg", w, h);
     }
 
@@ -463,7 +463,7 @@ internal static class Pdf
                 raw[o] = r;
                 raw[o + 1] = g;
                 raw[o + 2] = b;
-                raw[o + 3] = (byte)aa;
+                raw[o + 3] = aa;
             }
         }
 
@@ -754,15 +754,15 @@ internal static class Pdf
                 // Only top-level forms are checked. A form that holds shading or clipped or filled
                 // text, or one with no visible text and nested forms, is drawn as one picture. Its
                 // text objects are then marked consumed so Lines does not also write them as text.
-                if (depth == 0 && GroupLook(obj))
+                if (depth == 0 && NeedsPicture(obj))
                 {
                     var svg = Picture(p, [obj]);
                     // If the picture fails (for example, empty bounds), the form falls through and
                     // is walked normally.
                     if (svg is not null)
                     {
-                        var (o2, c2) = Clip(p, obj, parent);
-                        p.Out.Append(o2).Append(svg).Append(c2);
+                        var (picOpen, picClose) = Clip(p, obj, parent);
+                        p.Out.Append(picOpen).Append(svg).Append(picClose);
                         Consume(p, obj, 0);
                         p.Rough++;
                         break;
@@ -808,8 +808,8 @@ internal static class Pdf
                     break;
                 }
 
-                var n2 = FPDFPath_CountSegments(obj);
-                var d = PathData(obj, i => FPDFPath_GetPathSegment(obj, i), n2);
+                var segCount = FPDFPath_CountSegments(obj);
+                var d = PathData(obj, i => FPDFPath_GetPathSegment(obj, i), segCount);
                 if (d.Length == 0)
                 {
                     break;
@@ -964,31 +964,30 @@ internal static class Pdf
                     {
                         const double most = 3000;
                         // The scale is at most 2 pixels per unit, and the longer side stays within
-                        // 3000 pixels. For example, a box 2000 units wide gives k2 = 1.5.
-                        var k2 = Math.Min(2, most / Math.Max(xr - xl, yr - yl));
-                        var sw = Math.Max(1, (int)Math.Ceiling((xr - xl) * k2));
-                        var sh = Math.Max(1, (int)Math.Ceiling((yr - yl) * k2));
-                        var bmp2 = FPDFBitmap_Create(sw, sh, 1);
+                        // 3000 pixels. For example, a box 2000 units wide gives k = 1.5.
+                        var k = Math.Min(2, most / Math.Max(xr - xl, yr - yl));
+                        var sw = Math.Max(1, (int)Math.Ceiling((xr - xl) * k));
+                        var sh = Math.Max(1, (int)Math.Ceiling((yr - yl) * k));
+                        var bmp = FPDFBitmap_Create(sw, sh, 1);
                         // Filled with transparent 0 so that only what the page draws shows, and
                         // PNG is forced below so that transparency is kept.
-                        FPDFBitmap_FillRect(bmp2, 0, 0, sw, sh, 0);
-                        var smx = new[] { k2, 0, 0, k2, -xl * k2, -yl * k2 };
+                        FPDFBitmap_FillRect(bmp, 0, 0, sw, sh, 0);
                         var rm = new M
-                            { a = (float)smx[0], b = (float)smx[1], c = (float)smx[2], d = (float)smx[3], e = (float)smx[4], f = (float)smx[5] };
+                            { a = (float)k, b = 0, c = 0, d = (float)k, e = (float)(-xl * k), f = (float)(-yl * k) };
                         var rc = new RectF { left = 0, top = 0, right = sw, bottom = sh };
                         // The whole page is rendered here and only the window is kept, so any
                         // other objects that overlap the shading's box come out in this bitmap
                         // too.
-                        FPDF_RenderPageBitmapWithMatrix(bmp2, p.Pg, ref rm, ref rc, 0);
-                        var enc = Encode(bmp2, true);
-                        FPDFBitmap_Destroy(bmp2);
+                        FPDF_RenderPageBitmapWithMatrix(bmp, p.Pg, ref rm, ref rc, 0);
+                        var enc = Encode(bmp, true);
+                        FPDFBitmap_Destroy(bmp);
                         if (enc.HasValue && enc.Value.Data is { } sd && enc.Value.Mime is { } smime)
                         {
                             var (_, _, swk, shk) = enc.Value;
                             var pic = p.Jar.Add(sd, smime, swk, shk);
                             p.Out.Append("<image data-pic=\"").Append(pic).Append("\" width=\"")
                                 .Append(swk).Append("\" height=\"").Append(shk).Append("\" transform=\"")
-                                .Append(Mat([1 / k2, 0, 0, 1 / k2, xl, yl])).Append("\"/>\n");
+                                .Append(Mat([1 / k, 0, 0, 1 / k, xl, yl])).Append("\"/>\n");
                             p.Pics++;
                             p.Rough++;
                         }
@@ -1003,9 +1002,9 @@ internal static class Pdf
     /// True when a form contains something that is hard to reproduce as vectors, or when it has
     /// nested forms but no visible text.
     /// </summary>
-    private static bool GroupLook(nint form)
+    private static bool NeedsPicture(nint form)
     {
-        return Look(form, 0) || (!Words(form, 0) && Nested(form));
+        return HasHardContent(form, 0) || (!Words(form, 0) && Nested(form));
     }
 
     /// <summary>
@@ -1054,7 +1053,7 @@ internal static class Pdf
     /// Shading (type 4), text drawn with a clip render mode (4 and above), or either of these
     /// anywhere in nested forms down to depth 4.
     /// </summary>
-    private static bool Look(nint form, int depth)
+    private static bool HasHardContent(nint form, int depth)
     {
         if (depth > 4)
         {
@@ -1067,7 +1066,7 @@ internal static class Pdf
             var o = FPDFFormObj_GetObject(form, (uint)i);
             var t = FPDFPageObj_GetType(o);
             if (t == 4 || (t == 1 && FPDFTextObj_GetTextRenderMode(o) >= 4) ||
-                (t == 5 && Look(o, depth + 1)))
+                (t == 5 && HasHardContent(o, depth + 1)))
             {
                 return true;
             }
@@ -1077,7 +1076,7 @@ internal static class Pdf
     }
 
     /// <summary>
-    /// Must walk the same depth and child limits as Look and Words, otherwise text inside a
+    /// Must walk the same depth and child limits as HasHardContent and Words, otherwise text inside a
     /// pictured form would be written a second time as live text.
     /// </summary>
     private static void Consume(Page p, nint form, int depth)
@@ -1170,9 +1169,8 @@ internal static class Pdf
 
         var bmp = FPDFBitmap_Create(w, h, 1);
         FPDFBitmap_FillRect(bmp, 0, 0, w, h, 0);
-        var agm = new[] { s, 0, 0, s, -x * s, -y * s };
         var am = new M
-            { a = (float)agm[0], b = (float)agm[1], c = (float)agm[2], d = (float)agm[3], e = (float)agm[4], f = (float)agm[5] };
+            { a = (float)s, b = 0, c = 0, d = (float)s, e = (float)(-x * s), f = (float)(-y * s) };
         var ac = new RectF { left = 0, top = 0, right = w, bottom = h };
         FPDF_RenderPageBitmapWithMatrix(bmp, p.Pg, ref am, ref ac, 0);
         // All top-level objects are turned back on, including ones that were already inactive
@@ -1315,11 +1313,11 @@ internal static class Pdf
             var mean = Mean(small.Value.Data);
             if (mean.HasValue)
             {
-                var (r, g, b, ink) = mean.Value;
+                var (r, g, b, meanSpread) = mean.Value;
                 // off is the largest per-channel gap, from 0 to 255, between the declared fill and
                 // what is drawn.
                 off = Math.Max(Math.Abs(r - fr), Math.Max(Math.Abs(g - fg), Math.Abs(b - fb)));
-                spread = ink;
+                spread = meanSpread;
                 if (isText)
                 {
                     // Text is never turned into a bitmap here. When its rendered colour is at
@@ -1734,7 +1732,7 @@ internal static class Pdf
             return "Arial";
         }
 
-        if (Fonts.Describe(ps)?.Item1 is { } described)
+        if (Fonts.Describe(ps)?.family is { } described)
         {
             known = true;
             return described;
@@ -1759,7 +1757,7 @@ internal static class Pdf
 
         var family = sb.ToString().Replace("MT", "").Trim();
         var resolved = Fonts.Resolve(null, family, 400, false);
-        if (resolved != null && Fonts.Describe(resolved)?.Item1 is { } found &&
+        if (resolved != null && Fonts.Describe(resolved)?.family is { } found &&
             string.Equals(found, family, StringComparison.OrdinalIgnoreCase))
         {
             known = true;
@@ -2137,15 +2135,16 @@ internal static class Pdf
         var res = Api.Ok(("pages", pages), ("pics", pics));
         var first = pages[0];
 
-        int I(string n)
+        int Count(string key)
         {
-            return first.TryGetValue(n, out var o) && o is int v ? v : 0;
+            return first.TryGetValue(key, out var o) && o is int v ? v : 0;
         }
 
         // The page is plain when it has no clips, text or rough parts and every image became a
         // picture.
-        var plain = I("clips") == 0 && I("text") == 0 && I("words") == 0 && I("rough") == 0 &&
-                    I("images") == I("pics");
+        var plain = Count("clips") == 0 && Count("text") == 0 && Count("words") == 0 && Count("rough") == 0 &&
+                    Count("images") == Count("pics");
+
         if (png > 0 && (need || !plain))
         {
             var r = Render(d, 1, png, false, false);

@@ -117,9 +117,9 @@ internal static class PdfOut
                     // A page taken over from the source document as it is.
                     if (pe.TryGetProperty("src", out var sp) && sp.ValueKind == JsonValueKind.Number && src != IntPtr.Zero)
                     {
-                        int sp1 = sp.GetInt32();
-                        if (sp1 >= 1 && sp1 <= FPDF_GetPageCount(src))
-                            FPDF_ImportPagesByIndex(doc, src, [sp1 - 1], 1, n++);
+                        int pageNo = sp.GetInt32();
+                        if (pageNo >= 1 && pageNo <= FPDF_GetPageCount(src))
+                            FPDF_ImportPagesByIndex(doc, src, [pageNo - 1], 1, n++);
                         continue;
                     }
                     double w = D(pe, "w", 612), h = D(pe, "h", 792), x = D(pe, "x", 0), y = D(pe, "y", 0);
@@ -154,42 +154,42 @@ internal static class PdfOut
                             int hash = file.LastIndexOf("#page=", StringComparison.Ordinal);
                             if (hash > 0 && int.TryParse(file[(hash + 6)..], out int fp)) { path = file[..hash]; pg = fp; }
                             path = path.Replace('/', Path.DirectorySeparatorChar);
-                            if (!cache.TryGetValue(path, out nint src0))
+                            if (!cache.TryGetValue(path, out nint fileDoc))
                             {
-                                src0 = IntPtr.Zero;
+                                fileDoc = IntPtr.Zero;
                                 if (File.Exists(path))
                                 {
                                     var fm = new Mem(File.ReadAllBytes(path));
                                     mems.Add(fm);
-                                    src0 = FPDF_LoadMemDocument(fm.P, fm.N, null);
-                                    if (src0 != IntPtr.Zero) imported.Add(src0);
+                                    fileDoc = FPDF_LoadMemDocument(fm.P, fm.N, null);
+                                    if (fileDoc != IntPtr.Zero) imported.Add(fileDoc);
                                 }
-                                cache[path] = src0;
+                                cache[path] = fileDoc;
                             }
-                            if (src0 == IntPtr.Zero) continue;
-                            pg = Math.Clamp(pg, 1, FPDF_GetPageCount(src0));
+                            if (fileDoc == IntPtr.Zero) continue;
+                            pg = Math.Clamp(pg, 1, FPDF_GetPageCount(fileDoc));
                             // The source content's own visible area: the crop box (the media box
                             // when there is none), scaled to the width asked for.
-                            nint sp0 = FPDF_LoadPage(src0, pg - 1);
+                            nint filePage = FPDF_LoadPage(fileDoc, pg - 1);
                             float cl = 0, cb = 0, cr = 612, ct = 792;
-                            if (sp0 != IntPtr.Zero)
+                            if (filePage != IntPtr.Zero)
                             {
-                                if (FPDFPage_GetCropBox(sp0, out cl, out cb, out cr, out ct) == 0)
-                                    FPDFPage_GetMediaBox(sp0, out cl, out cb, out cr, out ct);
-                                FPDF_ClosePage(sp0);
+                                if (FPDFPage_GetCropBox(filePage, out cl, out cb, out cr, out ct) == 0)
+                                    FPDFPage_GetMediaBox(filePage, out cl, out cb, out cr, out ct);
+                                FPDF_ClosePage(filePage);
                             }
-                            double cw = Math.Abs(cr - cl), chh = Math.Abs(ct - cb);
+                            double cw = Math.Abs(cr - cl), ch = Math.Abs(ct - cb);
                             double wantW = D(vec, "w0", cw);
                             double s = cw > 0 ? wantW / cw : 1;
                             // imported content has its origin where its lower left corner is.
                             double[] mtx = [1, 0, 0, 1, -Math.Min(cl, cr), -Math.Min(cb, ct)];
-                            mtx = Mul(mtx, [1, 0, 0, -1, 0, chh]);
+                            mtx = Mul(mtx, [1, 0, 0, -1, 0, ch]);
                             mtx = Mul(mtx, [s, 0, 0, s, 0, 0]);
                             mtx = Mul(mtx, m6);
                             // page points sit on the canvas with a top-left origin.
                             mtx = Mul(mtx, [1, 0, 0, 1, -x, -y]);
                             mtx = Mul(mtx, [1, 0, 0, -1, 0, h]);
-                            nint xo2 = FPDF_NewXObjectFromPage(doc, src0, pg - 1);
+                            nint xo2 = FPDF_NewXObjectFromPage(doc, fileDoc, pg - 1);
                             if (xo2 == IntPtr.Zero) continue;
                             nint form2 = FPDF_NewFormObjectFromXObject(xo2);
                             if (form2 != IntPtr.Zero)
@@ -429,11 +429,11 @@ internal static class PdfOut
         string? encDict = null;
         if (user.Length > 0 || owner.Length > 0)
         {
-            bool oneOnly = owner.Length > 0;
+            bool hasOwner = owner.Length > 0;
             // Without an owner password printing and copying stay allowed.
-            bool canPrint = !oneOnly || !o.TryGetProperty("print", out var pr) || pr.ValueKind != JsonValueKind.False;
-            bool canCopy = !oneOnly || !o.TryGetProperty("copy", out var cp) || cp.ValueKind != JsonValueKind.False;
-            int P = -3904 | (oneOnly ? 0x200 | (canPrint ? 0x804 : 0) | (canCopy ? 0x10 : 0) : 0xF3C);
+            bool canPrint = !hasOwner || !o.TryGetProperty("print", out var pr) || pr.ValueKind != JsonValueKind.False;
+            bool canCopy = !hasOwner || !o.TryGetProperty("copy", out var cp) || cp.ValueKind != JsonValueKind.False;
+            int P = -3904 | (hasOwner ? 0x200 | (canPrint ? 0x804 : 0) | (canCopy ? 0x10 : 0) : 0xF3C);
             (byte[] oVal, byte[] uVal, byte[] key) = Rc4Keys(user, owner.Length > 0 ? owner : user, P, id);
             foreach (var oo in objs.Values) oo.Body = EncryptObj(oo.Body, oo.N, key);
             encDict = $"<< /Filter /Standard /V 2 /R 3 /Length 128 /P {P} /O <{Hex(oVal)}> /U <{Hex(uVal)}> >>";
@@ -469,8 +469,8 @@ internal static class PdfOut
     {
         byte[] b = new byte[32], p = L1.GetBytes(pw);
         int n = Math.Min(32, p.Length);
-        System.Array.Copy(p, b, n);
-        System.Array.Copy(Pad, 0, b, n, 32 - n);
+        Array.Copy(p, b, n);
+        Array.Copy(Pad, 0, b, n, 32 - n);
         return b;
     }
 
@@ -514,7 +514,7 @@ internal static class PdfOut
         for (int i = 1; i <= 19; i++)
             U = Rc4(key.Select(b => (byte)(b ^ i)).ToArray(), U);
         byte[] u32 = new byte[32];
-        System.Array.Copy(U, u32, 16);
+        Array.Copy(U, u32, 16);
         return (O, u32, key);
     }
 

@@ -222,11 +222,11 @@ private static int[] Levels(string s, bool rtl)
         // code point is read only from the high half.
         if (char.IsLowSurrogate(s[i]) && i > 0) { t[i] = t[i - 1]; continue; }
         if (char.IsHighSurrogate(s[i]) && i + 1 < n) cp = char.ConvertToUtf32(s[i], s[i + 1]);
-        var u = System.Globalization.CharUnicodeInfo.GetUnicodeCategory(cp);
+        var u = CharUnicodeInfo.GetUnicodeCategory(cp);
         // Character types: 0 strong left-to-right, 1 strong right-to-left, 2 digit, 4 combining
         // mark, 3 anything else (neutral), resolved after the first pass.
         t[i] = IsR(cp) && !IsNum(cp) ? 1 : IsNum(cp) ? 2
-             : u == System.Globalization.UnicodeCategory.NonSpacingMark || u == System.Globalization.UnicodeCategory.EnclosingMark ? 4
+             : u == UnicodeCategory.NonSpacingMark || u == UnicodeCategory.EnclosingMark ? 4
              : char.IsLetter(s, i) ? 0 : 3;
     }
     var lv = new int[n];
@@ -371,12 +371,12 @@ static (List<Dictionary<string, object>>, double) Line(string s, Style main, str
                 int cl = (int)infos[k].Cluster;
                 // Clusters index the original string because the buffer was filled from the whole
                 // string at an offset; the space test uses the text before uppercasing.
-                char ch2 = cl >= 0 && cl < s.Length ? s[cl] : '\0';
+                char ch = cl >= 0 && cl < s.Length ? s[cl] : '\0';
                 double adv = pos[k].XAdvance * per + track;
                 // HarfBuzz y runs upward and SVG y runs downward, hence the negated offset.
                 glyphs.Add(new() { ["x"] = x + pos[k].XOffset * per, ["y"] = -pos[k].YOffset * per, ["a"] = adv,
                                    ["d"] = Outline(f, (ushort)infos[k].Codepoint, p.Size),
-                                   ["sp"] = ch2 == '\t' || ch2 == ' ' || ch2 == '\u00A0', ["i"] = cl, ["r"] = rtl_p ? 1 : 0 });
+                                   ["sp"] = ch == '\t' || ch == ' ' || ch == '\u00A0', ["i"] = cl, ["r"] = rtl_p ? 1 : 0 });
                 x += adv;
             }
         }
@@ -421,7 +421,7 @@ public static string OutlineItem(JsonElement j)
     var st = new Style(S(j, "ps"), S(j, "family"), I(j, "weight", 400), B(j, "italic"), size, D(j, "track", 0), false, false);
     var fd = Load(Fonts.Resolve(st.Ps, st.Family, st.Weight, st.Italic));
     if (fd is null) return "";
-    double band = fd.Asc * size, pit = fd.Desc * size;
+    double asc = fd.Asc * size, desc = fd.Desc * size;
     var seg = new StringBuilder();
     for (int i = 0; i < lines.Count; i++)
         if (lines[i].Length != 0)
@@ -432,8 +432,9 @@ public static string OutlineItem(JsonElement j)
             string ali = align == "auto" ? (rtl_line ? "right" : "left") : align;
             double dx = ali == "right" ? w0 - w : ali == "center" ? (w0 - w) / 2 : 0;
             // Each line box is La tall, and the ascent-plus-descent band is centred in it; the
-            // baseline sits band below that band's top.
-            double baseline = i * La + (La - (band + pit)) / 2 + band;
+            // baseline sits asc below that band's top.
+            double baseline = i * La + (La - (asc + desc)) / 2 + asc;
+
             // Horizontal scaling hs stretches both glyph positions and outline x values, but not
             // y.
             foreach (var gl in gs) { if (gl["d"] is string p && p.Length > 0) seg.Append(Translate(p, dx + (double)gl["x"]! * hs, baseline + (double)gl["y"]!, hs)); }
@@ -470,7 +471,7 @@ public static Dictionary<string, object> GlyphSet(JsonElement j)
     const int AnnotateLimit = 12000;
     // Above 12000 code points names are skipped and the list comes back empty.
     var name = cps.Count <= AnnotateLimit ? cps.Select(UName).ToList() : new List<string>();
-    return Api.Ok(("ps", face.Ps), ("family", Fonts.Describe(face.Ps)?.Item1 ?? ""), ("glyphs", face.Glyphs.GlyphCount), ("chars", cps.Count), ("runs", runs), ("names", name), ("vary", Axes(face.Bytes).Count > 0));
+    return Api.Ok(("ps", face.Ps), ("family", Fonts.Describe(face.Ps)?.family ?? ""), ("glyphs", face.Glyphs.GlyphCount), ("chars", cps.Count), ("runs", runs), ("names", name), ("vary", Axes(face.Bytes).Count > 0));
 }
 
 // A variable font's axes, read out of the font's own 'fvar' table.
