@@ -247,7 +247,7 @@ static class Api
         case "write": Online.Write(Strs(j, "texts"), Str(j, "mode"), t); return null;
         case "draw": Online.Draw(Str(j, "prompt"), Str(j, "aspect"), t); return null;
         case "caption": Online.Caption(Bytes(j), t); return null;
-        case "translate": Online.Translate2(Strs(j, "texts"), Str(j, "from"), Str(j, "to"), Str(j, "engine"), t); return null;
+        case "translate": Online.Translate(Strs(j, "texts"), Str(j, "from"), Str(j, "to"), Str(j, "engine"), t); return null;
         case "english": Online.English(Str(j, "text"), t); return null;
         case "ocr": Online.Ocr(Bytes(j), t); return null;
         case "deck.styles": Online.DeckStyles(t); return null;

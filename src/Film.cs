@@ -75,10 +75,10 @@ namespace DraveNor
             // The margin covers three blur radii or the streak length, whichever is larger, plus
             // one pixel.
             double halo = Math.Ceiling(Math.Max(l.Blur * 3, Math.Min(Math.Sqrt(l.Mx * l.Mx + l.My * l.My) * 0.4, 26 * U)) + 1);
-            bool loid = l.Blur > 0.4, moving = Math.Sqrt(l.Mx * l.Mx + l.My * l.My) > 1.5;
+            bool blurred = l.Blur > 0.4, moving = Math.Sqrt(l.Mx * l.Mx + l.My * l.My) > 1.5;
             // Only when something changes the pixels is a padded buffer built; otherwise a plain
             // copy is faded.
-            if (loid || moving || Math.Abs(s - 1) > 5e-4 || l.Reveal < 0.999 || l.Hide > 0.001)
+            if (blurred || moving || Math.Abs(s - 1) > 5e-4 || l.Reveal < 0.999 || l.Hide > 0.001)
             {
                 int bw = (int)Math.Ceiling(at.W + 2 * halo), bh = (int)Math.Ceiling(at.H + 2 * halo);   // the halo keeps blur and streaks from clipping at the buffer's edge
                 var buf = new Img(bw, bh);
@@ -86,7 +86,7 @@ namespace DraveNor
                 im = buf;
                 at = new R(at.X - halo, at.Y - halo, bw, bh);
                 if (l.Reveal < 0.999 || l.Hide > 0.001) im.Mask(RevealMask(at, a, l));  // after the move, before the blur and the fade
-                if (loid) im = im.Blur(l.Blur);
+                if (blurred) im = im.Blur(l.Blur);
                 if (moving) im = im.Motion(Math.Min(Math.Sqrt(l.Mx * l.Mx + l.My * l.My) * 0.4, 26 * U), Math.Atan2(-l.My, l.Mx));
             }
             else im = (Img)im0.Clone();
@@ -114,7 +114,7 @@ namespace DraveNor
         Img Content(VScene S, VLayer L, double tau)
         {
             Img im = L.Im; if (im == null) return null;
-            if (L.Mv is System.Text.Json.JsonElement mv && mv.TryGetProperty("path", out var p0) && p0.GetString() is string fp)
+            if (L.Mv is JsonElement mv && mv.TryGetProperty("path", out var p0) && p0.GetString() is string fp)
             {
                 // The feed is opened once and kept on the layer; a path that cannot be opened
                 // drops the clip and records its file name as lost.
@@ -128,7 +128,7 @@ namespace DraveNor
                 // counts from the build start and never goes negative.
                 double ts = Math.Max(0, L.Mt0 > 0 ? tau + L.Mt0 : tau - Start(S, L));
                 // Looping wraps by the clip's duration; otherwise it holds 0.05 s before the end.
-                ts = mv.TryGetProperty("loop", out var lp) && lp.ValueKind == System.Text.Json.JsonValueKind.True ? ts % L.Feed.Dur : Math.Min(ts, Math.Max(0, L.Feed.Dur - 0.05));
+                ts = mv.TryGetProperty("loop", out var lp) && lp.ValueKind == JsonValueKind.True ? ts % L.Feed.Dur : Math.Min(ts, Math.Max(0, L.Feed.Dur - 0.05));
                 var vim = L.Feed.Frame(ts);
                 if (vim == null) return im;
                 // Video frame -> source size, through the stored transform, then through the layer's own scale and offset.
@@ -137,7 +137,7 @@ namespace DraveNor
                 var warped = new Img(im.W, im.H);
                 warped.DrawAffine(vim, M);
                 // Inside the layer's own shape only, as given by the mask's alpha.
-                double op = mv.TryGetProperty("op", out var opv) && opv.ValueKind == System.Text.Json.JsonValueKind.Number ? opv.GetDouble() : 1;
+                double op = mv.TryGetProperty("op", out var opv) && opv.ValueKind == JsonValueKind.Number ? opv.GetDouble() : 1;
                 var mask = L.MaskIm ?? im;
                 var res = (Img)im.Clone();
                 for (int i = 0; i < res.P.Length; i += 4)
@@ -189,7 +189,7 @@ namespace DraveNor
             im.Draw(nb, 0, 0, W, H, 1);
             // Layers of A that have a match in B are drawn in the second loop, so they are skipped
             // here to avoid drawing them twice.
-            var dest = new HashSet<int>(B.Morph.Concat(B.Keep).Select(x => x.Item1));
+            var matched = new HashSet<int>(B.Morph.Concat(B.Keep).Select(x => x.Item1));
             var bm = new Dictionary<int, int>();
             // TryAdd keeps the first source for a target that appears more than once.
             foreach (var (i, j) in B.Morph.Concat(B.Keep)) bm.TryAdd(j, i);
@@ -198,7 +198,7 @@ namespace DraveNor
             var page = (Math.Min(A.Page.X, B.Page.X), Math.Min(A.Page.Y, B.Page.Y), Math.Max(A.Page.MaxX, B.Page.MaxX), Math.Max(A.Page.MaxY, B.Page.MaxY));
             for (int i = 0; i < A.Layers.Count; i++)
             {
-                if (dest.Contains(i)) continue;
+                if (matched.Contains(i)) continue;
                 var L = A.Layers[i];
                 double a = L.Still ? ea : Ease.Smooth(0, 0.55, p);
                 if (a >= 0.999) continue;
@@ -219,15 +219,15 @@ namespace DraveNor
                     {
                         // Same object across the cut. A picture the two pages share moves as one picture rather than
                         // crossfading between two copies.
-                        var ka = A.Layers[i].Pic is System.Text.Json.JsonElement pa && pa.TryGetProperty("id", out var ia) ? ia.GetString() : null;
-                        var kb = L.Pic is System.Text.Json.JsonElement pb && pb.TryGetProperty("id", out var ib) ? ib.GetString() : null;
+                        var ka = A.Layers[i].Pic is JsonElement pa && pa.TryGetProperty("id", out var ia) ? ia.GetString() : null;
+                        var kb = L.Pic is JsonElement pb && pb.TryGetProperty("id", out var ib) ? ib.GetString() : null;
                         if (ka != null && ka == kb && Pics.TryGetValue(ka, out Img pic) && A.Layers[i].PicRects() is { } ra && L.PicRects() is { } rb)
                         {
-                            var (sa, ea2) = ra;
-                            var (sb, eb2) = rb;
+                            var (sa, clipA) = ra;
+                            var (sb, clipB) = rb;
                             // at and bt are this frame's and the previous frame's position; da is
                             // the clip box, also travelling between the two pages.
-                            R at = R.Mix(sa, sb, ea), bt = R.Mix(sa, sb, eb), da = R.Mix(ea2, eb2, ea);
+                            R at = R.Mix(sa, sb, ea), bt = R.Mix(sa, sb, eb), da = R.Mix(clipA, clipB, ea);
                             var frame = new Img(W, H);
                             frame.Draw(pic, at.X, at.Y, at.W, at.H, 1, null, (da.X, da.Y, da.MaxX, da.MaxY));
                             double m = Math.Sqrt((at.MidX - bt.MidX) * (at.MidX - bt.MidX) + (at.MidY - bt.MidY) * (at.MidY - bt.MidY));
@@ -256,9 +256,9 @@ namespace DraveNor
                 if (a <= 0.001) continue;
                 var b = Content(B, L, tb);
                 if (b == null) continue;
-                var m2 = Look.One; m2.A = a; m2.S = L.Still ? 1 : 0.96 + 0.04 * Ease.OutCubic(a);
-                var ap2 = Apply(b, m2, L.Fr, !L.Still && L.B < B.Builds.Length ? B.Builds[L.B].Rect : L.Fr);
-                im.Draw(ap2.Item1, ap2.Item2.X, ap2.Item2.Y, ap2.Item2.W, ap2.Item2.H, 1, L.Bl, page);
+                var l = Look.One; l.A = a; l.S = L.Still ? 1 : 0.96 + 0.04 * Ease.OutCubic(a);
+                var ap = Apply(b, l, L.Fr, !L.Still && L.B < B.Builds.Length ? B.Builds[L.B].Rect : L.Fr);
+                im.Draw(ap.Item1, ap.Item2.X, ap.Item2.Y, ap.Item2.W, ap.Item2.H, 1, L.Bl, page);
             }
             var pr = R.Mix(A.Page, B.Page, ea);
             im.Crop(pr.X, pr.Y, pr.MaxX, pr.MaxY);

@@ -198,28 +198,28 @@ internal static class LocalAI
             int w = src.W, h = src.H;
             var back = Img.Solid(w, h, 1, 1, 1); // the model sees the picture over white
             back.Draw(src, 0, 0, w, h);
-            var model = new Img(1024, 1024);
-            model.Draw(back, 0, 0, 1024, 1024);
+            var scaled = new Img(1024, 1024);
+            scaled.Draw(back, 0, 0, 1024, 1024);
             // The per-channel mean and spread, in R, G, B order, that each colour is shifted and
             // scaled by.
-            const float r = .485f, g = .456f, b = .406f, sd = .229f, sg = .224f, sb = .225f;
+            const float r = .485f, g = .456f, b = .406f, sr = .229f, sg = .224f, sb = .225f;
             var input = new float[1024 * 1024 * 3];
             for (int i = 0; i < 1024 * 1024; i++)
             {
                 // Resizing gives premultiplied colour; dividing by alpha gets back the straight
                 // colour the normalisation expects. Fully transparent pixels become 0 rather than
                 // dividing by zero.
-                float a = model.P[i * 4 + 3], s = a > 0 ? 1 / a : 0; // premultiplied -> straight
-                input[i] = (model.P[i * 4 + 2] * s - r) / sd;
-                input[1024 * 1024 + i] = (model.P[i * 4 + 1] * s - g) / sg;
-                input[2 * 1024 * 1024 + i] = (model.P[i * 4] * s - b) / sb;
+                float a = scaled.P[i * 4 + 3], s = a > 0 ? 1 / a : 0; // premultiplied -> straight
+                input[i] = (scaled.P[i * 4 + 2] * s - r) / sr;
+                input[1024 * 1024 + i] = (scaled.P[i * 4 + 1] * s - g) / sg;
+                input[2 * 1024 * 1024 + i] = (scaled.P[i * 4] * s - b) / sb;
             }
-            var ii = session.InputMetadata.First();
-            var inv = ii.Value.ElementType == typeof(Float16)
-                ? NamedOnnxValue.CreateFromTensor(ii.Key,
+            var meta = session.InputMetadata.First();
+            var feed = meta.Value.ElementType == typeof(Float16)
+                ? NamedOnnxValue.CreateFromTensor(meta.Key,
                     new DenseTensor<Float16>(input.Select(v => (Float16)v).ToArray(), new[] { 1, 3, 1024, 1024 }))
-                : NamedOnnxValue.CreateFromTensor(ii.Key, new DenseTensor<float>(input, new[] { 1, 3, 1024, 1024 }));
-            using var res = session.Run(new[] { inv });
+                : NamedOnnxValue.CreateFromTensor(meta.Key, new DenseTensor<float>(input, new[] { 1, 3, 1024, 1024 }));
+            using var res = session.Run(new[] { feed });
             var m = Floats(res.First());
             if (m.Length < 1024 * 1024) throw new InvalidDataException("AI Cut-out: the model gave no mask.");
             var alpha = new float[1024 * 1024]; int kept = 0;
@@ -234,7 +234,7 @@ internal static class LocalAI
             // picture is taken to have no subject.
             if (kept < (int)(1024 * 1024 * .002f)) throw new InvalidDataException(
                 "No subject was found in this picture - try Background: Transparent instead.");
-            var res2 = new byte[(long)w * h * 4];
+            var px = new byte[(long)w * h * 4];
             for (int y = 0; y < h; y++)
             {
                 // Pixel centres map into the 1024x1024 mask, and the mask is sampled bilinearly
@@ -252,15 +252,15 @@ internal static class LocalAI
                     int o = (y * w + x) * 4;
                     // Colour is written back as straight (un-premultiplied); only alpha is scaled
                     // by the mask.
-                    float srcA = src.P[o + 3], inv2 = srcA > 0 ? 1 / srcA : 0;
-                    res2[o] = B(src.P[o] * inv2); // straight = what the person drew
-                    res2[o + 1] = B(src.P[o + 1] * inv2);
-                    res2[o + 2] = B(src.P[o + 2] * inv2);
-                    res2[o + 3] = B(srcA * a); // never more opaque than what was drawn
+                    float srcA = src.P[o + 3], invA = srcA > 0 ? 1 / srcA : 0;
+                    px[o] = B(src.P[o] * invA); // straight = what the person drew
+                    px[o + 1] = B(src.P[o + 1] * invA);
+                    px[o + 2] = B(src.P[o + 2] * invA);
+                    px[o + 3] = B(srcA * a); // never more opaque than what was drawn
                 }
             }
             step(1, "AI Cut-out…");
-            return Pdf.Png(res2, w, h, false);
+            return Pdf.Png(px, w, h, false);
         }
         finally
         {

@@ -153,7 +153,7 @@ internal static class Online
             return Api.Fail("Claude's desktop app is not on this PC - get it from claude.ai/download, sign in, then try again.", false);
         // Clipboard failures are swallowed; the app still opens, and "copied" reports whether text
         // was offered, not whether it landed.
-        if (text.Trim().Length > 0) { try { System.Windows.Forms.Clipboard.SetText(text.Trim()); } catch (Exception) { } }
+        if (text.Trim().Length > 0) { try { Clipboard.SetText(text.Trim()); } catch (Exception) { } }
         // The exe is preferred; the scheme is used only when the exe is missing but the registry
         // key exists.
         try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(File.Exists(exe) ? exe : "claude://") { UseShellExecute = true }); }
@@ -257,7 +257,8 @@ internal static class Online
         {
             // Decoding here rejects bytes that are not a picture before any request and gives the
             // width and height sent back.
-            using var src = System.Drawing.Image.FromStream(new MemoryStream(img));
+            using var src = Image.FromStream
+(new MemoryStream(img));
             var j = Post($"{GeminiBase}/models/{Store.GeminiText}:generateContent",
                 new
                 {
@@ -317,26 +318,26 @@ internal static class Online
         return outTexts;
     }
 
-    private static List<string> Translate(List<string> texts, string from, string to, string engine)
+    private static List<string> TranslateNow(List<string> texts, string from, string to, string engine)
     {
-        bool ghere = Store.Key("googleKey").Length > 0, dhere = Store.Key("geminiKey").Length > 0;
-        if (engine == "google" && !ghere) throw new InvalidOperationException("Google Translate needs the internet and its API key: KBVECTOR > Settings… > Writing & AI.");
+        bool hasGoogle = Store.Key("googleKey").Length > 0, hasGemini = Store.Key("geminiKey").Length > 0;
+        if (engine == "google" && !hasGoogle) throw new InvalidOperationException("Google Translate needs the internet and its API key: KBVECTOR > Settings… > Writing & AI.");
         // Google is used when asked for, or when it is the only key present; otherwise Gemini is
         // preferred. An empty or other engine value behaves as "auto".
-        if (ghere && (engine == "google" || !dhere)) return Google(texts, from, to);
-        if (dhere) return ByGemini(texts, from, to);
+        if (hasGoogle && (engine == "google" || !hasGemini)) return Google(texts, from, to);
+        if (hasGemini) return ByGemini(texts, from, to);
         throw new InvalidOperationException("Translation on Windows uses Google Translate or Gemini: add one of their API keys in KBVECTOR > Settings… > Writing & AI.");
     }
 
-    public static void Translate2(List<string> texts, string from, string to, string engine, string t) =>
-        Task.Run(() => { try { Done(t, Api.Ok(("done", true), ("texts", Translate(texts, from, to, engine)))); } catch (Exception e) { Done(t, Api.Fail(e.Message, true)); } });
+    public static void Translate(List<string> texts, string from, string to, string engine, string t) =>
+        Task.Run(() => { try { Done(t, Api.Ok(("done", true), ("texts", TranslateNow(texts, from, to, engine)))); } catch (Exception e) { Done(t, Api.Fail(e.Message, true)); } });
 
     // ---------------- the rest ----------------
 
     public static void English(string s, string t) => Task.Run(() =>
     {
         // The source code "ar" is sent as a source hint.
-        try { Done(t, Api.Ok(("done", true), ("text", Translate(new List<string> { s }, "ar", "en", "auto")[0]))); }
+        try { Done(t, Api.Ok(("done", true), ("text", TranslateNow(new List<string> { s }, "ar", "en", "auto")[0]))); }
         catch (Exception e) { Done(t, Api.Fail(e.Message, true)); }
     });
 
