@@ -66,13 +66,13 @@ static class Agent
 
 		int code = 200;
 		object res;
-		if (hdr.TryGetValue("host", out var host1) && host1 is string hostStr
-			&& !new[] { "127.0.0.1", "localhost", $"127.0.0.1:{Port}", $"localhost:{Port}" }.Contains(hostStr.ToLowerInvariant())) {
+		if (hdr.TryGetValue("host", out var host)
+			&& !new[] { "127.0.0.1", "localhost", $"127.0.0.1:{Port}", $"localhost:{Port}" }.Contains(host.ToLowerInvariant())) {
 			// DNS rebinding: a web page points its own name at 127.0.0.1 and reaches this port with
 			// that name in the Host header (which it cannot change - the browser sets it).  Genuine
 			// local clients always say localhost or the bare loopback address.
 			code = 403;
-			res = No($"Only programs on this PC may use KBVECTOR (Host {host1} refused)");
+			res = No($"Only programs on this PC may use KBVECTOR (Host {host} refused)");
 		} else if (hdr.ContainsKey("origin")) {
 			// A web page cannot send a request that is not a "simple" one, and so cannot carry a body
 			// or custom headers as a MCP client must - so refusing Origin closes off drive-by calls.
@@ -114,8 +114,8 @@ static class Agent
 				return No("Send {\"name\": action, \"input\": {...}}");
 			return await Call(cn.GetString()!, j.TryGetProperty("input", out var inp) && inp.ValueKind == JsonValueKind.Object ? inp : JsonDocument.Parse("{}").RootElement);
 		case "GET" when path == "/api/place/info":
-			if (DocForm.Front is not DocForm info) return No("No drawing is open");
-			var pi = await Ask(info, "return window.PenDoc && PenDoc.placeInfo ? PenDoc.placeInfo() : null", new(), 20);
+			if (DocForm.Front is not DocForm doc) return No("No drawing is open");
+			var pi = await Ask(doc, "return window.PenDoc && PenDoc.placeInfo ? PenDoc.placeInfo() : null", new(), 20);
 			if (pi.GetValueOrDefault("ok") is JsonElement { ValueKind: JsonValueKind.True }) pi["version"] = Program.Product.Version;
 			return pi;
 		case "POST" when path == "/api/place":
@@ -140,8 +140,9 @@ static class Agent
 		if (raw == null) return No("The drawing did not answer - it may still be opening");
 		try {
 			var v = JsonDocument.Parse(raw).RootElement;
-			if (v.TryGetProperty("exceptionDetails", out var ex1))
-				return No("The drawing did not answer (" + (ex1.TryGetProperty("exception", out var e2) && e2.TryGetProperty("description", out var d2) ? d2.GetString() : "an error") + ")");
+			if (v.TryGetProperty("exceptionDetails", out var details))
+				return No("The drawing did not answer (" + (details.TryGetProperty("exception", out var exc) && exc.TryGetProperty("description", out var desc) ? desc.GetString() : "an error") + ")");
+
 			if (v.TryGetProperty("result", out var r) && r.TryGetProperty("value", out var val) && val.ValueKind == JsonValueKind.Object)
 				return JsonSerializer.Deserialize<Dictionary<string, object?>>(val.GetRawText()) ?? No("The drawing did not answer");
 		} catch (JsonException) { }

@@ -171,7 +171,7 @@ internal static class Fonts
         return ms.ToArray();
     }
 
-    // ── SFNT／TTC parsing ──────────────────────────────────────────────────────
+    // ── SFNT/TTC parsing ──────────────────────────────────────────────────────
 
     // Single font face from one offset table.
     private static Face? Read(byte[] d, uint start, string path, bool coll)
@@ -228,8 +228,8 @@ internal static class Fonts
             // name test.
             italic |= (U16(d, os2.off + 62) & 1) != 0 || (U16(d, os2.off + 62) & 0x200) != 0;
             arabic = (U32(d, os2.off + 42) & (1u << 13)) != 0; // ulUnicodeRange1 bit
-            int fam2 = d[os2.off + 30];                        // sFamilyClass
-            cls = (fam2 is >= 1 and <= 7) ? "serif" : fam2 switch { 8 => "sans", 9 => "display", 10 => "script", 12 => "symbol", _ => "" };
+            int familyClass = d[os2.off + 30];                        // sFamilyClass
+            cls = (familyClass is >= 1 and <= 7) ? "serif" : familyClass switch { 8 => "sans", 9 => "display", 10 => "script", 12 => "symbol", _ => "" };
         }
         // A nonzero isFixedPitch in the post table overrides any class read from OS/2.
         if (tabs.TryGetValue("post", out var post) && post.len >= 16 && U32(d, post.off + 12) != 0)

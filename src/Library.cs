@@ -108,11 +108,11 @@ internal static class Library
         var list = new List<Dictionary<string, object?>>(items);
         foreach (var e in entries)
         {
-            var c = IdOf(e);
-            if (gone.Contains(c)) continue;
-            if (renamed.TryGetValue(c, out var nm)) e["name"] = nm;
+            var id = IdOf(e);
+            if (gone.Contains(id)) continue;
+            if (renamed.TryGetValue(id, out var nm)) e["name"] = nm;
             // Ids starting with 'u' are user icons and never get the svg flag.
-            e["svg"] = !c.StartsWith('u') && File.Exists(Path.Combine(root, "icons-svg", c + ".svg"));
+            e["svg"] = !id.StartsWith('u') && File.Exists(Path.Combine(root, "icons-svg", id + ".svg"));
             list.Add(e);
         }
         return Api.Ok(("installed", true), ("items", list), ("deleted", deleted), ("deletedIcons", deletedIcons));
@@ -225,15 +225,15 @@ internal static class Library
         // The lock is released during decoding, so two requests for the same key may both build
         // it; the later one overwrites.
         lock (Thumbs) if (Thumbs.TryGetValue(key, out var hit)) return hit;
-        using var src = System.Drawing.Image.FromFile(path);
+        using var src = Image.FromFile(path);
         // The factor never goes above 1. Example: a 1024x512 image at side 256 gives f 0.25 and
         // 256x128.
         var f = Math.Min(1.0, (double)side / Math.Max(src.Width, src.Height));
         // Each edge is at least 1 px, so a very thin image still gives a valid bitmap.
         var w = Math.Max(1, (int)Math.Round(src.Width * f));
         var h = Math.Max(1, (int)Math.Round(src.Height * f));
-        using var bmp = new System.Drawing.Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-        using (var g = System.Drawing.Graphics.FromImage(bmp))
+        using var bmp = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        using (var g = Graphics.FromImage(bmp))
         {
             g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
             g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;

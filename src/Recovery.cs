@@ -10,7 +10,7 @@ namespace DraveNor;
 static class Recovery
 {
     static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VALNOVIK", "ALRAVIO", "Recovery");
-    static readonly object Q = new();
+    static readonly object Lock = new();
 
     // The tag, the open part file, how many document bytes it holds and the pictures to keep, for a copy being written.
     static readonly Dictionary<string, (string t, FileStream f, long len, List<string> keep)> Writing = new();
@@ -50,7 +50,7 @@ static class Recovery
         info["at"] = DateTime.UtcNow.ToString("o");
         info["v"] = Program.Product.Version;
         info["pics"] = pics;
-        lock (Q) {
+        lock (Lock) {
             if (Gone.Contains(id)) return Api.Fail("This drawing is closing.");
             try {
                 var pdir = Path.Combine(dir, "pics"); var part = Path.Combine(dir, "drawing.part");
@@ -81,7 +81,7 @@ static class Recovery
         var mt = type.Split(';')[0].Trim().ToLowerInvariant();
         // An unknown type is stored as .png, and Read then hands it back as image/png.
         var ext = Mime.FirstOrDefault(m => m.Value == mt).Key ?? "png";
-        lock (Q) {
+        lock (Lock) {
             // Only a picture for the copy now being written is stored; a stale tag is refused
             // rather than mixed into a newer copy.
             if (!Writing.TryGetValue(id, out var w) || w.t != t) return Api.Fail("That recovery copy has stopped.");
@@ -93,7 +93,7 @@ static class Recovery
     // The next chunk of the document, in the order it was sent.
     public static Dictionary<string, object?> Part(string id, string t, byte[] data)
     {
-        lock (Q) {
+        lock (Lock) {
             if (!Writing.TryGetValue(id, out var w) || w.t != t) return Api.Fail("That recovery copy has stopped.");
             try {
                 w.f.Write(data);
@@ -111,7 +111,7 @@ static class Recovery
     public static Dictionary<string, object?> End(string id, string t)
     {
         if (Folder(id) is not { } dir) return Api.Fail("No recovery copies here.");
-        lock (Q) {
+        lock (Lock) {
             if (!Writing.TryGetValue(id, out var w) || w.t != t) return Api.Fail("That recovery copy has stopped.");
             Writing.Remove(id); // before anything throws, since this id cannot be written to any further either way
             try {
@@ -135,7 +135,7 @@ static class Recovery
     public static void Drop(string id, bool gone)
     {
         if (Folder(id) is not { } dir) return;
-        lock (Q) {
+        lock (Lock) {
             if (Writing.Remove(id, out var w)) w.f.Dispose();
             if (gone) Gone.Add(id); // no later Begin may start another copy of it
             // Removing the folder also drops the finished copy, so nothing is reopened for this
@@ -177,10 +177,10 @@ static class Recovery
         var files = Directory.Exists(pdir) ? Directory.EnumerateFiles(pdir).GroupBy(p => Path.GetFileNameWithoutExtension(p)).ToDictionary(g => g.Key, g => g.OrderBy(File.GetLastWriteTimeUtc).Last()) : new();
         if (orig.TryGetProperty("pics", out var pp) && pp.ValueKind == JsonValueKind.Array)
             foreach (var e in pp.EnumerateArray()) {
-                var nid = e.GetString() ?? "";
+                var pid = e.GetString() ?? "";
                 // A picture whose file never arrived is counted and left out.
-                if (!files.TryGetValue(nid, out var path)) { missing++; continue; }
-                images[nid] = "data:" + (Mime.GetValueOrDefault(Path.GetExtension(path).TrimStart('.').ToLowerInvariant()) ?? "image/png")
+                if (!files.TryGetValue(pid, out var path)) { missing++; continue; }
+                images[pid] = "data:" + (Mime.GetValueOrDefault(Path.GetExtension(path).TrimStart('.').ToLowerInvariant()) ?? "image/png")
                               + ";base64," + Convert.ToBase64String(File.ReadAllBytes(path));
             }
         var recovered = new Dictionary<string, object?> {
@@ -188,14 +188,14 @@ static class Recovery
             ["name"] = name,
             ["missing"] = missing,
         };
-        var path2 = "";
+        var origPath = "";
         if (orig.TryGetProperty("orig", out var og) && og.ValueKind == JsonValueKind.Object) {
             recovered["orig"] = og;
-            path2 = og.TryGetProperty("path", out var pe) ? (pe.GetString() ?? "").Replace('/', '\\') : "";
-            if (path2.Length > 0 && File.Exists(path2)
+            origPath = og.TryGetProperty("path", out var pe) ? (pe.GetString() ?? "").Replace('/', '\\') : "";
+            if (origPath.Length > 0 && File.Exists(origPath)
                 && DateTime.TryParse(recovered["at"]?.ToString(), null, System.Globalization.DateTimeStyles.RoundtripKind, out var saved)
-                && (File.GetLastWriteTimeUtc(path2) - saved.ToUniversalTime()).TotalSeconds > 2)
-                recovered["newer"] = File.GetLastWriteTimeUtc(path2).ToString("o");
+                && (File.GetLastWriteTimeUtc(origPath) - saved.ToUniversalTime()).TotalSeconds > 2)
+                recovered["newer"] = File.GetLastWriteTimeUtc(origPath).ToString("o");
         }
         return new Dictionary<string, object?> {
             ["ok"] = true,
@@ -205,7 +205,7 @@ static class Recovery
             ["text"] = mid,
             ["images"] = images,
             ["path"] = "",
-            ["folder"] = path2.Length > 0 ? (Path.GetDirectoryName(path2) ?? "").Replace('\\', '/') : "",
+            ["folder"] = origPath.Length > 0 ? (Path.GetDirectoryName(origPath) ?? "").Replace('\\', '/') : "",
             ["recovered"] = recovered,
         };
     }

@@ -17,10 +17,10 @@ internal static class VideoSave
     static string _lastDir = Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
 
     /// <summary>Asks for the file, makes the video in the background and reports the outcome to the page.</summary>
-    public static void Save(System.Windows.Forms.IWin32Window owner, string name,
+    public static void Save(IWin32Window owner, string name,
         List<byte[]> pages, JsonElement opts, string folder, string t)
     {
-        using var dlg = new System.Windows.Forms.SaveFileDialog
+        using var dlg = new SaveFileDialog
         {
             Title = "Save the pages as a video",
             FileName = name,
@@ -30,7 +30,7 @@ internal static class VideoSave
             OverwritePrompt = true,
             InitialDirectory = Directory.Exists(folder) ? folder : _lastDir,
         };
-        if (dlg.ShowDialog(owner) != System.Windows.Forms.DialogResult.OK)
+        if (dlg.ShowDialog(owner) != DialogResult.OK)
         { Finish(t, Ok(("done", true), ("cancelled", true))); return; }
         var file = dlg.FileName;
         // Ensures the .mp4 ending even when the dialog returns a name without it.
@@ -69,7 +69,7 @@ internal static class VideoSave
         private const int Step = 4410;
 
         /// <summary>The kept samples, interleaved 16-bit little-endian.</summary>
-        private byte[] _d = Array.Empty<byte>();
+        private byte[] _samples = Array.Empty<byte>();
 
         /// <summary>Windows' own transcoder turns the track into a temporary WAV, which is then read back.
         /// null = not an audio file, or the codec has no decoder here.</summary>
@@ -87,10 +87,10 @@ internal static class VideoSave
                 await File.WriteAllBytesAsync(wav, Array.Empty<byte>());
                 var dst = await Windows.Storage.StorageFile.GetFileFromPathAsync(wav);
                 // 44.1 kHz stereo 16-bit PCM
-                var prof = Windows.Media.MediaProperties.MediaEncodingProfile
-                    .CreateWav(Windows.Media.MediaProperties.AudioEncodingQuality.High);
-                prof.Audio = Windows.Media.MediaProperties.AudioEncodingProperties.CreatePcm(44100, 2, 16);
-                var pt = await new Windows.Media.Transcoding.MediaTranscoder()
+                var prof = MediaEncodingProfile
+                    .CreateWav(AudioEncodingQuality.High);
+                prof.Audio = AudioEncodingProperties.CreatePcm(44100, 2, 16);
+                var pt = await new MediaTranscoder()
                     .PrepareFileTranscodeAsync(src, dst, prof);
                 if (!pt.CanTranscode) return null;
                 await pt.TranscodeAsync();
@@ -144,7 +144,7 @@ internal static class VideoSave
                     d[o] = (byte)v; d[o + 1] = (byte)(v >> 8);
                 }
             }
-            return new Pcm { Rate = rate, Channels = ch, _d = d, _frames = frames };
+            return new Pcm { Rate = rate, Channels = ch, _samples = d, _frames = frames };
         }
 
         public (byte[] d, TimeSpan t, TimeSpan dur)? Chunk(int k)
@@ -154,7 +154,7 @@ internal static class VideoSave
             int n = Math.Min(Step, _frames - at);
             int fb = Channels * 2;
             var buf = new byte[n * fb];
-            Array.Copy(_d, at * fb, buf, 0, buf.Length);
+            Array.Copy(_samples, at * fb, buf, 0, buf.Length);
             // TimeSpan ticks are 100 ns. The long cast keeps the product from overflowing int.
             return (buf, TimeSpan.FromTicks((long)at * 10_000_000 / Rate),
                          TimeSpan.FromTicks((long)n * 10_000_000 / Rate));
@@ -221,7 +221,7 @@ internal static class VideoSave
         vp.PixelAspectRatio.Numerator = 1;
         vp.PixelAspectRatio.Denominator = 1;
         // Clamped to the largest uint, since raw BGRA at 32 bits per pixel overflows it quickly.
-        vp.Bitrate = (uint)Math.Min(4294967295L, (long)w * h * 32 * fps);
+        vp.Bitrate = (uint)Math.Min(uint.MaxValue, (long)w * h * 32 * fps);
         // default stride of the BGRA rows
         vp.Properties[new Guid("644b4e48-1e02-4516-b0eb-c01ca9d49ac6")] = (uint)(w * 4);
         var vsd = new VideoStreamDescriptor(vp);
@@ -233,8 +233,8 @@ internal static class VideoSave
         source.Duration = TimeSpan.FromTicks((long)total * 10_000_000 / fps);
         // Encoding always starts from time zero.
         source.Starting += (s, e) => e.Request.SetActualStartPosition(TimeSpan.Zero);
-        long vk = 0;
-        int ak = 0;
+        long videoFrame = 0;
+        int audioChunk = 0;
         source.SampleRequested += (s, e) =>
         {
             var req = e.Request;
@@ -253,14 +253,14 @@ internal static class VideoSave
                             // Times come from the frame index, so rounding never drifts. At 30
                             // fps, frame 1 runs from 333333 to 666666 ticks, and each frame starts
                             // where the last one ended.
-                            long from = vk * 10_000_000 / fps, to = (vk + 1) * 10_000_000 / fps;
+                            long from = videoFrame * 10_000_000 / fps, to = (videoFrame + 1) * 10_000_000 / fps;
                             var sample = MediaStreamSample.CreateFromBuffer(
                                 System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeBufferExtensions.AsBuffer(px),
                                 TimeSpan.FromTicks(from));
                             sample.Duration = TimeSpan.FromTicks(to - from);
                             sample.KeyFrame = true;
                             req.Sample = sample;
-                            vk++;
+                            videoFrame++;
                         }
                         else req.Sample = null;
                     }
@@ -271,7 +271,7 @@ internal static class VideoSave
             }
             // Each audio request takes the next chunk. A null sample after the last chunk ends the
             // audio stream.
-            if (music is not { } m || m.Chunk(ak++) is not { } c) { req.Sample = null; return; }
+            if (music is not { } m || m.Chunk(audioChunk++) is not { } c) { req.Sample = null; return; }
             var chunk = MediaStreamSample.CreateFromBuffer(
                 System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeBufferExtensions.AsBuffer(c.d), c.t);
             chunk.Duration = c.dur;
