@@ -14,18 +14,18 @@ namespace DraveNor;
 // nothing a user could do about it.
 static class Bridge
 {
-    static System.Net.Sockets.TcpListener? _listener;
+    static TcpListener? _listener;
 
     public static void Start()
     {
         if (_listener is not null) return;
         try {
-            _listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 3911);
+            _listener = new TcpListener(IPAddress.Loopback, 3911);
             _listener.Start();
         } catch (SocketException) { _listener = null; return; } // another copy has it; there is just no other way in
         Task.Run(async () => {
             while (_listener is not null) {
-                System.Net.Sockets.TcpClient c;
+                TcpClient c;
                 // A failed accept, including the listener being stopped, ends the loop for good;
                 // nothing restarts it.
                 try { c = await _listener.AcceptTcpClientAsync(); } catch (Exception) { break; }
@@ -39,7 +39,7 @@ static class Bridge
     // One request in each direction, a question to the drawing window carried on its own thread and the answer
     // back down the same connection. Time is watched here too: somebody who has given up on it must not still
     // be waiting on ours.
-    static async Task Serve(System.Net.Sockets.TcpClient c)
+    static async Task Serve(TcpClient c)
     {
         using (c) {
             // Four seconds each way on the socket; a client that stops sending mid-request is
@@ -95,14 +95,14 @@ static class Bridge
                     });
                     // 3500 ms is kept under the 4000 ms socket timeout so the answer can still be
                     // written before the client is cut off.
-                    var gone = await Task.WhenAny(done.Task, Task.Delay(3500));
-                    if (gone == done.Task) answer = done.Task.Result;
+                    var winner = await Task.WhenAny(done.Task, Task.Delay(3500));
+                    if (winner == done.Task) answer = done.Task.Result;
                     // Otherwise the answer stays {"handled":false}.
                 }
             }
             var bytes = Encoding.UTF8.GetBytes(answer);
-            var head2 = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: " + bytes.Length + "\r\nConnection: close\r\n\r\n");
-            await s.WriteAsync(head2);
+            var replyHead = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: " + bytes.Length + "\r\nConnection: close\r\n\r\n");
+            await s.WriteAsync(replyHead);
             await s.WriteAsync(bytes);
         }
     }

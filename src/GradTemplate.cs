@@ -16,8 +16,8 @@ internal static class GradTemplate
 
     public static (byte[]? zip, string log) Build(List<(string spec, int k, string col, double l, double t, double w, double h, (double rot, bool fh, bool fv) tr)> parts)
     {
-        var dir = System.IO.Path.Combine(AppContext.BaseDirectory, "app", "gradtpl");
-        var slidePath = System.IO.Path.Combine(dir, "ppt", "slides", "slide1.xml");
+        var dir = Path.Combine(AppContext.BaseDirectory, "app", "gradtpl");
+        var slidePath = Path.Combine(dir, "ppt", "slides", "slide1.xml");
         if (!File.Exists(slidePath)) return (null, "");
         var sp = new StringBuilder();
         var log = new List<string>();
@@ -74,9 +74,9 @@ internal static class GradTemplate
     }
 
     // Path gradient (circle, rect or shape) for a part's G tokens; a linear gradient gives null.
-    internal static string? Fill(string part, double l, double t, double w, double h, double rot, bool fh, bool fv)
+    internal static string? Fill(string spec, double l, double t, double w, double h, double rot, bool fh, bool fv)
     {
-        var tok = part.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var tok = spec.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var g = Array.IndexOf(tok, "G");
         // The G token needs at least six following tokens: mode, centre x y, a radius point x y,
         // and the stop count.
@@ -84,9 +84,9 @@ internal static class GradTemplate
         var mode = tok[g + 1].ToUpperInvariant();
         if (mode == "L") return null;
         // A missing or unparsable token reads as 0 rather than failing.
-        double acr(int i) => i < tok.Length && double.TryParse(tok[i], NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
+        double num(int i) => i < tok.Length && double.TryParse(tok[i], NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
         // point rotated back about the shape centre, then flipped, as a fraction of the shape box
-        (double x, double y) acs(double x, double y)
+        (double x, double y) toBox(double x, double y)
         {
             var cx = l + w / 2; var cy = t + h / 2;
             var th = -rot * Math.PI / 180.0;
@@ -99,26 +99,26 @@ internal static class GradTemplate
         }
         // Each stop takes three tokens (colour, position, alpha), so n stops need the tokens up to
         // g+6+3n.
-        var n = (int)acr(g + 6);
+        var n = (int)num(g + 6);
         if (n < 1 || g + 6 + 3 * n >= tok.Length) return null;
-        var (ux, uy) = acs(acr(g + 2), acr(g + 3));
-        var (ax, ay) = acs(acr(g + 4), acr(g + 5));
+        var (ux, uy) = toBox(num(g + 2), num(g + 3));
+        var (ax, ay) = toBox(num(g + 4), num(g + 5));
         // Only the centre is clamped into the box; the radius point may lie outside it.
         ux = Math.Clamp(ux, 0, 1); uy = Math.Clamp(uy, 0, 1);
-        var oD = Math.Sqrt(Math.Pow((ax - ux) * w, 2) + Math.Pow((ay - uy) * h, 2));
+        var radius = Math.Sqrt(Math.Pow((ax - ux) * w, 2) + Math.Pow((ay - uy) * h, 2));
         // For "X" the extent is the longest edge distance from the centre, otherwise the farthest
         // corner. Example: a 100x50 box with its centre in the middle gives 50 for X and about
         // 55.9 otherwise.
-        var uD = mode == "X"
+        var extent = mode == "X"
             ? Math.Max(Math.Max(ux, 1 - ux) * w, Math.Max(uy, 1 - uy) * h)
             : new[] { (0.0, 0.0), (1.0, 0.0), (0.0, 1.0), (1.0, 1.0) }.Max(c => Math.Sqrt(Math.Pow((c.Item1 - ux) * w, 2) + Math.Pow((c.Item2 - uy) * h, 2)));
         // A radius of 40 against an extent of 80 gives rs 0.5, so a stop at 1.0 lands at 50000.
-        var rs = oD > 0 && uD > 0 ? oD / uD : 1.0;
+        var rs = radius > 0 && extent > 0 ? radius / extent : 1.0;
         // Stop positions are scaled by the gradient's radius relative to the path's full extent.
         var sb = new StringBuilder();
         string lastCol = "000000"; double lastAlpha = 1;
         // Stops are sorted by position because the output list must run in order.
-        foreach (var s in Enumerable.Range(0, n).Select(i => (col: tok[g + 7 + 3 * i].TrimStart('#'), p: acr(g + 8 + 3 * i), a: acr(g + 9 + 3 * i))).OrderBy(x => x.p).ToList())
+        foreach (var s in Enumerable.Range(0, n).Select(i => (col: tok[g + 7 + 3 * i].TrimStart('#'), p: num(g + 8 + 3 * i), a: num(g + 9 + 3 * i))).OrderBy(x => x.p).ToList())
         {
             // A colour that is not six hex digits falls back to black.
             var col = s.col.Length == 6 ? s.col : "000000";

@@ -67,7 +67,7 @@ internal static class PlaceFile
         string docs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "ALRAVIO");
         // Each invalid file-name character becomes '-', so "a/b" gives "a-b"; an empty name falls
         // back to the folder name, as does a name of spaces alone.
-        string baseName = new string((name.Trim().Length == 0 ? "ALRAVIO" : name).Select(ch => System.IO.Path.GetInvalidFileNameChars().Contains(ch) ? '-' : ch).ToArray()).Trim();
+        string baseName = new string((name.Trim().Length == 0 ? "ALRAVIO" : name).Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '-' : ch).ToArray()).Trim();
         try
         {
             Directory.CreateDirectory(docs);

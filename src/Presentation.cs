@@ -4,7 +4,7 @@ namespace DraveNor;
 
 /// <summary>One drawable object of a page, with its picture, optional mask and placement.</summary>
 internal sealed class VLayer{
-public byte[] Png=null!;public byte[]? Mk;public R Rp;
+public byte[] Png=null!;public byte[]? MaskPng;public R Rp;
 /// <summary>The click at which this object builds (0 = on load).</summary>
 public int B;
 /// <summary>Optional build look name, null when absent.</summary>
@@ -50,9 +50,9 @@ public List<VLayer> Layers=new();
 /// <summary>Per click build timing and area.</summary>
 public VBuild[] Builds=null!;
 /// <summary>Index pairs of objects continuing across this slide change.</summary>
-public List<(int tx,int ty)> Morph=new();
+public List<(int prev,int cur)> Morph=new();
 /// <summary>Index pairs of objects kept from the previous slide.</summary>
-public List<(int tx,int ty)> Keep=new();
+public List<(int prev,int cur)> Keep=new();
 public Img? Base;public R Page;
 public int Nf=1,Tin,Tout;public bool Last,MorphIn,MorphOut;public string Kin="",Kout="";
 
@@ -62,7 +62,7 @@ public VScene(byte[] png,JsonElement? j){
   if(js.TryGetProperty("layers",out var ls))foreach(var l in ls.EnumerateArray()){
    Layers.Add(new VLayer{
     Png=l.TryGetProperty("png",out var pp)&&pp.GetString() is {} s1?Convert.FromBase64String(s1):null!,
-    Mk=l.TryGetProperty("mask",out var mm)&&mm.GetString() is {} s2?Convert.FromBase64String(s2):null,
+    MaskPng=l.TryGetProperty("mask",out var mm)&&mm.GetString() is {} s2?Convert.FromBase64String(s2):null,
     Rp=new R(Pd("x",l),Pd("y",l),Math.Max(1,Pd("w",l)),Math.Max(1,Pd("h",l))),
     B=(int)Math.Max(0,Pd("b",l)),
     Bl=l.TryGetProperty("bl",out var bl)?bl.GetString():null,
@@ -93,7 +93,7 @@ public void Load(int W,int H){
  foreach(var l in Layers){
   l.S=s;l.Ox=px;l.Oy=py;l.Fr=l.Fit(l.Rp);
   if(l.Png!=null&&Img.FromPng(l.Png) is {} im){l.Im=new((int)Math.Ceiling(l.Fr.W),(int)Math.Ceiling(l.Fr.H));l.Im.Draw(im,0,0,l.Im.W,l.Im.H,1);}
-  if(l.Mk!=null&&Img.FromPng(l.Mk) is {} mk){l.MaskIm=new((int)Math.Ceiling(l.Fr.W),(int)Math.Ceiling(l.Fr.H));l.MaskIm.Draw(mk,0,0,l.MaskIm.W,l.MaskIm.H,1);}
+  if(l.MaskPng!=null&&Img.FromPng(l.MaskPng) is {} mk){l.MaskIm=new((int)Math.Ceiling(l.Fr.W),(int)Math.Ceiling(l.Fr.H));l.MaskIm.Draw(mk,0,0,l.MaskIm.W,l.MaskIm.H,1);}
   // Each build's area grows to cover every object revealed at that click.
   if(!l.Still&&l.B<Builds.Length)Builds[l.B].Rect=Builds[l.B].Rect.Union(l.Fr);
  }
@@ -109,27 +109,27 @@ public void Unload(){
 /// when they do not fit; when the page exits with a fired look, the exits are staggered before the outgoing transition.</summary>
 public void Time(string kind,bool exit,double fps){
  int n=Builds.Length;if(n==0)return;
- double pgs=Nf/fps,a=Tin/fps,b=Tout/fps;
+ double pageSec=Nf/fps,a=Tin/fps,b=Tout/fps;
  // With an incoming transition builds start early, overlapping it by 60%, or 90% for move kinds;
  // otherwise after 0.2 s.
  double head=Tin>0?-(Film.Moves.Contains(Kin)?.9:.6)*a:.2;
- double each=.45,step=n>1?Math.Min(.07,.6/(n-1)):0;
+ double exitDur=.45,step=n>1?Math.Min(.07,.6/(n-1)):0;
  // Exits run only when leaving by a non-morph transition that is not on the last page.
  bool fired=exit&&!Last&&!MorphOut;
  // Time for the last exit to finish: its 0.45 s plus the stagger of all earlier ones.
- double leadIn=fired?each+step*(n-1):0;
+ double leadIn=fired?exitDur+step*(n-1):0;
  // Exits are aimed to end 70% of the way before the outgoing transition's end.
- double mix=pgs-b*.7;
+ double exitEnd=pageSec-b*.7;
  // Keeps at least 0.5 s, or a fifth of the page, of rest after the builds.
- double budget=(fired?mix-leadIn:pgs-b)-Math.Max(.5,pgs*.2)-head;
- double lead=kind switch{"scale"=>.7,"blur"=>.9,"slide"=>.75,"reveal"=>.9,_=>.8},gap=.13;
+ double budget=(fired?exitEnd-leadIn:pageSec-b)-Math.Max(.5,pageSec*.2)-head;
+ double dur=kind switch{"scale"=>.7,"blur"=>.9,"slide"=>.75,"reveal"=>.9,_=>.8},gap=.13;
  // Shrinks the gap first, to no less than 0.04 s, then the duration, to no less than 0.3 s;
  // budgets may still be exceeded.
- if(n>1&&(n-1)*gap+lead>budget)gap=Math.Max(.04,(budget-lead)/(n-1));
- if((n-1)*gap+lead>budget)lead=Math.Max(.3,budget-(n-1)*gap);
+ if(n>1&&(n-1)*gap+dur>budget)gap=Math.Max(.04,(budget-dur)/(n-1));
+ if((n-1)*gap+dur>budget)dur=Math.Max(.3,budget-(n-1)*gap);
  for(int i=0;i<n;i++){
-  Builds[i].T0=head+i*gap;Builds[i].D=lead;
-  if(fired){Builds[i].X0=mix-leadIn+i*step;Builds[i].Xd=each;}
+  Builds[i].T0=head+i*gap;Builds[i].D=dur;
+  if(fired){Builds[i].X0=exitEnd-leadIn+i*step;Builds[i].Xd=exitDur;}
  }
 }
 

@@ -10,7 +10,7 @@ namespace DraveNor;
 internal interface IVideoFeed{double Dur{get;}Img? Frame(double t);void Stop();}
 
 internal sealed class WinFeed:IVideoFeed{
-public static IVideoFeed? Open(string path,int film){try{
+public static IVideoFeed? Open(string path,int width){try{
  if(!IO.File.Exists(path))return null;
  // Blocks on the WinRT async calls; any failure, including a missing or unreadable file, yields
  // null rather than an exception.
@@ -18,8 +18,8 @@ public static IVideoFeed? Open(string path,int film){try{
  var comp=new AM.Editing.MediaComposition();comp.Clips.Add(clip);
  var p=clip.GetVideoEncodingProperties();int w=(int)Math.Max(16,p?.Width??1280),h=(int)Math.Max(16,p?.Height??720);
  // Caps the longer side at the requested width, but never below 1280 and never upscales; a
- // 3840x2160 clip with film 1920 gives scale 0.5, so 1920x1080.
- double sc=Math.Min(1,(double)Math.Max(film,1280)/Math.Max(w,h));
+ // 3840x2160 clip with width 1920 gives scale 0.5, so 1920x1080.
+ double sc=Math.Min(1,(double)Math.Max(width,1280)/Math.Max(w,h));
  return new WinFeed(comp,clip.OriginalDuration.TotalSeconds,Math.Max(2,(int)(w*sc)),Math.Max(2,(int)(h*sc)));
 }catch(Exception){return null;}}
 
