@@ -190,9 +190,9 @@ static class Agent
 		if (name == "kbtup_place_picture") {
 			if (!input.TryGetProperty("path", out var pp) || pp.GetString() is not string path) return No("path: the picture file's full path");
 			if (input.TryGetProperty("page", out var pg)) await Ask(d, "return await PenDoc.api('kbtup_go_to_page', {page: p})", new() { ["p"] = pg });
-			var stw = await Ask(d, "return await PenDoc.api('kbtup_status', {})", new());
-			double pw = stw.GetValueOrDefault("width") is JsonElement a && a.ValueKind == JsonValueKind.Number ? a.GetDouble() : 960;
-			double ph = stw.GetValueOrDefault("height") is JsonElement b && b.ValueKind == JsonValueKind.Number ? b.GetDouble() : 540;
+			var status = await Ask(d, "return await PenDoc.api('kbtup_status', {})", new());
+			double pw = status.GetValueOrDefault("width") is JsonElement a && a.ValueKind == JsonValueKind.Number ? a.GetDouble() : 960;
+			double ph = status.GetValueOrDefault("height") is JsonElement b && b.ValueKind == JsonValueKind.Number ? b.GetDouble() : 540;
 			var box = new[] { N(input, "x", 0) / pw, N(input, "y", 0) / ph, N(input, "width", pw) / pw, N(input, "height", ph) / ph }.Select(v => Math.Clamp(v, 0, 1)).ToArray();
 			return await Place(JsonSerializer.SerializeToElement(new Dictionary<string, object?> {
 				["files"] = new[] { path }, ["boxes"] = new[] { box }, ["selected_first"] = false,
@@ -238,7 +238,7 @@ static class Agent
 		}
 		// First one selected by default, like the panel, unless selected_first is false.
 		bool first = !j.TryGetProperty("selected_first", out var sf) || sf.ValueKind is not JsonValueKind.False;
-		bool active = j.TryGetProperty("activate", out var ac) && ac.ValueKind == JsonValueKind.True; // bring the drawing to the front once placed
+		bool activate = j.TryGetProperty("activate", out var ac) && ac.ValueKind == JsonValueKind.True; // bring the drawing to the front once placed
 		var req = new Dictionary<string, object?> { ["first"] = first };
 		if (j.TryGetProperty("fit", out var fit) && fit.ValueKind != JsonValueKind.Null) {
 			if (fit.GetString() is not ("fill" or "fit")) return No("fit: \"fill\" or \"fit\"");
@@ -263,7 +263,7 @@ static class Agent
 		try {
 			req["files"] = files.Zip(toks, (i, t) => new Dictionary<string, object?>(i) { ["t"] = t }).ToList();
 			var r = await Ask(d, "return await PenDoc.place(req)", new() { ["req"] = req }, 900);
-			if (r.GetValueOrDefault("ok") is JsonElement { ValueKind: JsonValueKind.True } && active) d.BeginInvoke(() => {
+			if (r.GetValueOrDefault("ok") is JsonElement { ValueKind: JsonValueKind.True } && activate) d.BeginInvoke(() => {
 				d.WindowState = d.WindowState == FormWindowState.Minimized ? FormWindowState.Normal : d.WindowState;
 				d.Activate();   // SetForegroundWindow from this app's own process - always allowed
 			});
