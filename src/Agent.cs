@@ -142,7 +142,6 @@ static class Agent
 			var v = JsonDocument.Parse(raw).RootElement;
 			if (v.TryGetProperty("exceptionDetails", out var details))
 				return No("The drawing did not answer (" + (details.TryGetProperty("exception", out var exc) && exc.TryGetProperty("description", out var desc) ? desc.GetString() : "an error") + ")");
-
 			if (v.TryGetProperty("result", out var r) && r.TryGetProperty("value", out var val) && val.ValueKind == JsonValueKind.Object)
 				return JsonSerializer.Deserialize<Dictionary<string, object?>>(val.GetRawText()) ?? No("The drawing did not answer");
 		} catch (JsonException) { }

@@ -257,8 +257,7 @@ internal static class Online
         {
             // Decoding here rejects bytes that are not a picture before any request and gives the
             // width and height sent back.
-            using var src = Image.FromStream
-(new MemoryStream(img));
+            using var src = Image.FromStream(new MemoryStream(img));
             var j = Post($"{GeminiBase}/models/{Store.GeminiText}:generateContent",
                 new
                 {

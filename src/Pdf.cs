@@ -2144,7 +2144,6 @@ internal static class Pdf
         // picture.
         var plain = Count("clips") == 0 && Count("text") == 0 && Count("words") == 0 && Count("rough") == 0 &&
                     Count("images") == Count("pics");
-
         if (png > 0 && (need || !plain))
         {
             var r = Render(d, 1, png, false, false);

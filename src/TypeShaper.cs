@@ -434,7 +434,6 @@ public static string OutlineItem(JsonElement j)
             // Each line box is La tall, and the ascent-plus-descent band is centred in it; the
             // baseline sits asc below that band's top.
             double baseline = i * La + (La - (asc + desc)) / 2 + asc;
-
             // Horizontal scaling hs stretches both glyph positions and outline x values, but not
             // y.
             foreach (var gl in gs) { if (gl["d"] is string p && p.Length > 0) seg.Append(Translate(p, dx + (double)gl["x"]! * hs, baseline + (double)gl["y"]!, hs)); }
