@@ -13,12 +13,13 @@ def png(w, h, pixel):
 
 
 def unpng(data):
-    # Width, height and the mean colour of an 8-bit RGB/RGBA PNG (what the stand-in looks at in a picture).
-    w, h, _, kind = struct.unpack(">IIBB", data[16:26])
-    n, i, idat = {2: 3, 6: 4}[kind], 8, b""
+    # Width, height and the mean colour of an 8-bit RGB/RGBA PNG, or a palette PNG at 1, 2, 4 or 8 bits (what the stand-in looks at in a picture).
+    w, h, depth, kind = struct.unpack(">IIBB", data[16:26])
+    n, i, idat, plte = {2: 3, 6: 4, 3: 1}[kind], 8, b"", b""
     while i < len(data):
-        ln, t = struct.unpack(">I4s", data[i:i + 8]); idat += data[i + 8:i + 8 + ln] if t == b"IDAT" else b""; i += 12 + ln
-    raw, stride, prev, sums = zlib.decompress(idat), w * n, bytearray(w * n), [0, 0, 0]
+        ln, t = struct.unpack(">I4s", data[i:i + 8]); idat += data[i + 8:i + 8 + ln] if t == b"IDAT" else b""; plte = data[i + 8:i + 8 + ln] if t == b"PLTE" else plte; i += 12 + ln
+    raw, stride, sums = zlib.decompress(idat), (w * n * depth + 7) // 8, [0, 0, 0]
+    prev = bytearray(stride)
     for y in range(h):
         f, line = raw[y * (stride + 1)], bytearray(raw[y * (stride + 1) + 1:(y + 1) * (stride + 1)])
         for x in range(stride):
@@ -27,7 +28,10 @@ def unpng(data):
             pred = [0, a, b, (a + b) // 2, a if abs(p - a) <= abs(p - b) and abs(p - a) <= abs(p - c) else b if abs(p - b) <= abs(p - c) else c][f]
             line[x] = (line[x] + pred) & 255
         for x in range(w):
-            for k in range(3): sums[k] += line[x * n + k]
+            # A palette pixel is an index packed high bits first; its colour is in PLTE.
+            j = (line[x * depth // 8] >> (8 - depth - x * depth % 8)) & ((1 << depth) - 1) if kind == 3 else 0
+            px = plte[3 * j:3 * j + 3] if kind == 3 else line[x * n:x * n + 3]
+            for k in range(3): sums[k] += px[k]
         prev = line
     return w, h, [s // (w * h) for s in sums]
 
