@@ -28,9 +28,12 @@ def unpng(data):
             pred = [0, a, b, (a + b) // 2, a if abs(p - a) <= abs(p - b) and abs(p - a) <= abs(p - c) else b if abs(p - b) <= abs(p - c) else c][f]
             line[x] = (line[x] + pred) & 255
         for x in range(w):
-            # A palette pixel is an index packed high bits first; its colour is in PLTE.
-            j = (line[x * depth // 8] >> (8 - depth - x * depth % 8)) & ((1 << depth) - 1) if kind == 3 else 0
-            px = plte[3 * j:3 * j + 3] if kind == 3 else line[x * n:x * n + 3]
+            if kind == 3:
+                # A palette pixel is an index packed high bits first; its colour is in PLTE.
+                j = (line[x * depth // 8] >> (8 - depth - x * depth % 8)) & ((1 << depth) - 1)
+                px = plte[3 * j:3 * j + 3]
+            else:
+                px = line[x * n:x * n + 3]
             for k in range(3): sums[k] += px[k]
         prev = line
     return w, h, [s // (w * h) for s in sums]
