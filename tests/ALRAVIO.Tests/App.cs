@@ -40,13 +40,16 @@ static class App
         Work.Add(a);
     }
 
-    // The value of f made on that thread while the program is not running.
+    // The value of f made on that thread while the program is not running; what f throws is thrown here, as the
+    // thread goes on to the next work.
     public static T Ui<T>(Func<T> f)
     {
         T r = default!;
+        Exception? failed = null;
         using var done = new ManualResetEventSlim();
-        Queue(() => { r = f(); done.Set(); });
+        Queue(() => { try { r = f(); } catch (Exception x) { failed = x; } finally { done.Set(); } });
         done.Wait();
+        if (failed != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failed).Throw();
         return r;
     }
 
